@@ -1,0 +1,344 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web.Script.Serialization;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using System.Xml.Linq;
+using System.Windows.Interop;
+using System.Windows.Markup;
+using System.Xml.XPath;
+using DialogResult=System.Windows.Forms.DialogResult;
+using NotifyIcon=System.Windows.Forms.NotifyIcon;
+using KeyEventArgs=System.Windows.Input.KeyEventArgs;
+using KeyEventHandler=System.Windows.Input.KeyEventHandler;
+using Application=System.Windows.Application;
+using Brushes=System.Windows.Media.Brushes;
+using Color=System.Windows.Media.Color;
+using Cursors=System.Windows.Input.Cursors;
+using Button=System.Windows.Controls.Button;
+using Clipboard=System.Windows.Clipboard;
+using ComboBox=System.Windows.Controls.ComboBox;
+using ContextMenu=System.Windows.Controls.ContextMenu;
+using FontFamily=System.Windows.Media.FontFamily;
+using Form=System.Windows.Window;
+using Image=System.Windows.Controls.Image;
+using MenuItem=System.Windows.Controls.MenuItem;
+using MessageBox=System.Windows.MessageBox;
+using Path=System.IO.Path;
+using TextBox=System.Windows.Controls.TextBox;
+using Timer=System.Windows.Threading.DispatcherTimer;
+using ContextMenuStrip=System.Windows.Forms.ContextMenuStrip;
+using ToolTip=System.Windows.Controls.ToolTip;
+using ToolStripMenuItem=System.Windows.Forms.ToolStripMenuItem;
+
+public partial class Overlay : Window {
+ private static void ApplyEmojiFonts(InlineCollection inlines) {
+  // The collection is copied first because runs are inserted and removed while it is walked.
+  foreach(Inline item in inlines.ToArray()) {
+   Span span=item as Span;
+   if(span!=null) {
+    ApplyEmojiFonts(span.Inlines); continue;
+   }
+   Run run=item as Run;
+   if(run==null||string.IsNullOrEmpty(run.Text)) continue;
+   string text=run.Text;
+   // Each run is split into maximal stretches of emoji and non-emoji code points, and a code point
+   // above 65535 spans two UTF-16 chars. For example, "hi 😀" becomes "hi " plus "😀" with the emoji
+   // font list.
+   for(int i=0;i<text.Length;) {
+    int code=char.ConvertToUtf32(text,i);
+    bool emoji=EmojiCharacter(code);
+    int next=i+(code>65535?2:1);
+    while(next<text.Length) {
+     int nextCode=char.ConvertToUtf32(text,next);
+     if(EmojiCharacter(nextCode)!=emoji) break;
+     next+=nextCode>65535?2:1;
+    }
+    Run part=new Run(text.Substring(i,next-i));
+    // Foreground is copied only when it is set locally, so inherited colours stay inherited.
+    if(run.ReadLocalValue(TextElement.ForegroundProperty)!=DependencyProperty.UnsetValue)
+     part.Foreground=run.Foreground;
+    if(emoji)
+     part.FontFamily=new FontFamily(string.Join(", ",EmojiFontFallbacks));
+    inlines.InsertBefore(run,part);
+    i=next;
+   }
+   inlines.Remove(run);
+  }
+ }
+ private void PaintLinks(TextBlock body,string text) {
+  text=Regex.Replace(text,"</?nolink>","",RegexOptions.IgnoreCase);
+  int index=0;
+  string pattern="\\[(?<url>(?:secondlife://|https?://)[^\\s\\]]+)\\s+(?<label>[^\\]]+)\\]"+
+                 "|(?<url>(?:https?://|secondlife://)[^\\s<>\"'。，“”]+)";
+  foreach(Match match in Regex.Matches(text,pattern,RegexOptions.IgnoreCase)) {
+   string raw=match.Groups["url"].Value;
+   bool bracketed=match.Groups["label"].Success;
+   if(!bracketed) while(raw.Length>0) {
+    char last=raw[raw.Length-1];
+    // Trailing chat punctuation is prose; closing brackets are trimmed only
+    // when they are unbalanced within the link.
+    if(".,;!，、；！？".IndexOf(last)>=0
+     || (last==')' && raw.Count(x=>x==')')>raw.Count(x=>x=='('))
+     || (last==']' && raw.Count(x=>x==']')>raw.Count(x=>x=='['))
+     || (last=='}' && raw.Count(x=>x=='}')>raw.Count(x=>x=='{')))
+     raw=raw.Substring(0,raw.Length-1); else break;
+   }
+   // A skipped match leaves index unchanged, so its text is shown as plain text in the next run.
+   Uri uri; if(!Uri.TryCreate(raw,UriKind.Absolute,out uri)) continue;
+   // Accept web links plus agent, inventory selection, group and location
+   // app links; anything else stays plain text.
+   Match agent=Regex.Match(raw,"^secondlife:///app/agent/(?<id>[0-9a-f-]{36})/(?:inspect|about|username|completename|displayname)$",RegexOptions.IgnoreCase);
+   Match inventory=Regex.Match(raw,"^secondlife:///app/inventory/[0-9a-f-]{36}/select(?:\\?(?<query>.*))?$",RegexOptions.IgnoreCase);
+   bool group=Regex.IsMatch(raw,"^secondlife:///app/group/[0-9a-f-]{36}/about$",RegexOptions.IgnoreCase);
+   bool location=Regex.IsMatch(raw,"^secondlife://(?:/app/(?:teleport|worldmap)/|[^/\\s]+/)[^\\s]+$",RegexOptions.IgnoreCase);
+   if(uri.Scheme!="http"&&uri.Scheme!="https"&&!agent.Success&&!location&&!inventory.Success&&!group) continue;
+   // Never navigate a hostless web URI; secondlife links may have no host.
+   if(uri.Scheme!="secondlife"&&string.IsNullOrEmpty(uri.Host)) continue;
+   string display=bracketed?match.Groups["label"].Value:raw;
+   // Unlabelled inventory links show their name parameter with '+' read as a space, so
+   // name=Red+Hat%21 shows "Red Hat!". Without a name they show "Item".
+   if(!bracketed&&inventory.Success) { Match named=Regex.Match(inventory.Groups["query"].Value,"(?:^|&)name=(?<name>[^&]*)",RegexOptions.IgnoreCase);
+    display=named.Success?Uri.UnescapeDataString(named.Groups["name"].Value.Replace("+"," ")):"Item"; }
+   if(!bracketed&&agent.Success) display=AvatarNames.Resolve(agent.Groups["id"].Value);
+   // Map links show the region name and coordinates; location links get a pin.
+   Match map=Regex.Match(raw,"^https?://(?:maps\\.secondlife\\.com|slurl\\.com)/secondlife/(?<region>[^\\s/]+)/(?<x>\\d+)/(?<y>\\d+)/(?<z>\\d+)/?$",RegexOptions.IgnoreCase);
+   if(map.Success) {
+    // For example, maps.secondlife.com/secondlife/Ahern/128/128/20 shows "📌 Ahern (128, 128, 20)".
+    // A bracketed label is kept but still gets the pin.
+    if(!bracketed) display=Uri.UnescapeDataString(map.Groups["region"].Value)+" ("+map.Groups["x"].Value+", "+map.Groups["y"].Value+", "+map.Groups["z"].Value+")";
+    display="📌 "+display;
+   } else if(location) display="📌 "+display;
+   if(match.Index>index) body.Inlines.Add(new Run(text.Substring(index,match.Index-index)));
+   var link=new Hyperlink(new Run(display)){NavigateUri=uri,Foreground=new SolidColorBrush(Hsb(c.NH,c.NS,c.NB)),
+    TextDecorations=TextDecorations.Underline,Cursor=Cursors.Hand,ToolTip=raw};
+   // Marking the event handled stops the Hyperlink's own navigation, and the shell opens the URI
+   // with its registered handler.
+   link.RequestNavigate+=(s,e)=>{ e.Handled=true;
+    try { Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri){UseShellExecute=true}); }
+    // A missing shell handler ends navigation quietly.
+    catch(Win32Exception) { } catch(InvalidOperationException) { } };
+   body.Inlines.Add(link);
+   // Bare links advance only by the trimmed URL, so trimmed punctuation such as ")." is emitted as
+   // plain text by the next run. Bracketed links consume the whole "[url label]".
+   index=match.Index+(bracketed?match.Length:raw.Length);
+  }
+  if(index<text.Length) body.Inlines.Add(new Run(text.Substring(index)));
+ }
+ /// <summary>
+ /// Children[0] is the header and Children[1] the first body. The row's tag and stamp follow the
+ /// first body, and only that body is painted as the lead line.
+ /// </summary>
+ private void RepaintRow(StackPanel row) { var first=(ChatLine)((TextBlock)row.Children[1]).Tag; row.Tag=first; ((TextBlock)((DockPanel)row.Children[0]).Children[1]).Text=first.Stamp; for(int i=1;i<row.Children.Count;i++){var b=(TextBlock)row.Children[i];b.FontSize=c.FontSize;PaintBody(b,(ChatLine)b.Tag,i==1);} }
+ /// <summary>
+ /// Restarting the timer on every change delays the save until changes stop for one full interval.
+ /// </summary>
+ private void Changed() { saveTimer.Stop(); saveTimer.Start(); }
+ /// <summary>
+ /// Settings are activated after the overlay so that they end up in front.
+ /// </summary>
+ internal void BringToFront() { if(closing) return; Expand(true); Activate(); Native.SetForegroundWindow(new WindowInteropHelper(this).Handle); if(settings!=null){settings.Activate();Native.SetForegroundWindow(new WindowInteropHelper(settings).Handle);} }
+ private static void ExcludeFloatingWindowFromTaskbar(Window window) {
+  // The handle is zero until the window's source exists, which is why the bubble calls this from
+  // SourceInitialized.
+  IntPtr handle=new WindowInteropHelper(window).Handle; if(handle==IntPtr.Zero)return;
+  long style=Native.GetWindowLongPtr(handle,-20).ToInt64();
+  Native.SetWindowLongPtr(handle,-20,new IntPtr((style|0x80)&~0x40000));
+  Native.SetWindowPos(handle,IntPtr.Zero,0,0,0,0,0x37);
+ }
+ private void CreateBubble() {
+  if(bubble!=null) return;
+  bubble=new Window(){Title="SL Chat Overlay Bubble",Width=41.58,Height=41.58,WindowStyle=WindowStyle.None,ResizeMode=ResizeMode.NoResize,AllowsTransparency=true,Background=Brushes.Transparent,Topmost=true,ShowInTaskbar=false,ShowActivated=false,Icon=IconAssets.Image(false)};
+  var container=new Border(){CornerRadius=new CornerRadius(8),Background=Brushes.Transparent,Child=new Image(){Source=IconAssets.Image(true),Width=28,Height=28}};
+  bubble.Content=container;
+  container.MouseEnter+=(s,e)=>Expand(true);
+  // Clicks on the bubble are swallowed; it expands only on hover.
+  container.PreviewMouseDown+=(s,e)=>e.Handled=true;
+  container.PreviewMouseUp+=(s,e)=>e.Handled=true;
+  bubble.SourceInitialized+=(s,e)=>{PreventMinimize(bubble);
+   ExcludeFloatingWindowFromTaskbar(bubble);
+   UpdateBubbleAppearance();RoundWindow(bubble,8);};
+  bubble.SizeChanged+=(s,e)=>RoundWindow(bubble,8);
+  UpdateBubbleMenu();
+ }
+ private void UpdateBubbleAppearance() {
+  if(bubble==null) return;
+  Border container=bubble.Content as Border;
+  // c.Alpha is read as a percentage, so 40 gives an alpha of 102 out of 255.
+  if(container!=null){ Color color=BackgroundColor(); color.A=(byte)Math.Round(c.Alpha*2.55); container.Background=new SolidColorBrush(color); }
+  SetWindowBackdrop(bubble,true);
+ }
+ private void UpdateBubbleMenu() {
+  bubble.ToolTip=T("移上圖標展開聊天","Hover to expand chat");
+  // The bubble has no context menu of its own; the tray icon carries the menu.
+  bubble.ContextMenu=null;
+ }
+ private void UpdateEmptyHelpTheme() {
+  if(emptyHelp==null) return;
+  bool required=licenseRequired && !licenseUnlocked;
+  empty.FontWeight=required?FontWeights.Normal:FontWeights.Bold;
+  if(!required) empty.Foreground=SettingsMutedBrush(); else empty.ClearValue(TextBlock.ForegroundProperty);
+  foreach(TextBlock line in emptyHelp.Children.OfType<TextBlock>()) { line.Foreground=SettingsMutedBrush(); line.FontSize=empty.FontSize; }
+ }
+ private void BuildEmptyHelp() {
+  if(emptyHelp==null) return;
+  emptyHelp.Children.Clear();
+  TextBlock nearby=Ui.Text("• "+T("請在 SL viewer Preferences → Privacy → Logs & Transcripts 必須開啟 Save nearby chat transcript，才能讀取附近聊天。","For Nearby Chat, you must enable Save nearby chat transcript in SL viewer Preferences → Privacy → Logs & Transcripts."),13,Ui.Muted);
+  nearby.Margin=new Thickness(0,0,0,8); RequiredHint(nearby,T("必須開啟","must enable")); emptyHelp.Children.Add(nearby);
+  TextBlock im=Ui.Text("• "+T("IM／群組需要在 SL viewer Preferences → Privacy → Logs & Transcripts 必須設定 Save 為 Log and transcripts。","For IM / Group, you must set SL viewer Preferences → Privacy → Logs & Transcripts → Save to Log and transcripts."),13,Ui.Muted);
+  RequiredHint(im,T("必須設定","must set")); emptyHelp.Children.Add(im);
+  emptyHelp.Visibility=licenseRequired && !licenseUnlocked ? Visibility.Collapsed : Visibility.Visible;
+  UpdateEmptyHelpTheme();
+ }
+ private void LocalizeMain() {
+  BuildEmptyHelp(); gear.ToolTip=T("設定","Settings"); close.ToolTip=T("結束","Quit");
+  AutomationProperties.SetName(gear,gear.ToolTip as string); AutomationProperties.SetName(close,close.ToolTip as string);
+  empty.Text=licenseRequired && !licenseUnlocked ? T("在設定中選擇聊天紀錄資料夾以解鎖。","Choose your chat log folder in Settings to unlock.") :
+   (Directory.Exists(c.Folder)?T("如果對話內容沒出現…","If chat messages do not appear…"):T("選擇聊天紀錄資料夾開始接收訊息","Choose a chat log folder to receive messages"));
+  var menu=new ContextMenuStrip();
+  // Dispatcher.Invoke runs the tray handlers on the window's thread.
+  menu.Items.Add(T("顯示 / 設定","Show / Settings"),null,(s,a)=>this.Dispatcher.Invoke(new Action(()=>{Expand(true);OpenSettings();})));
+  menu.Items.Add(T("結束","Quit"),null,(s,a)=>this.Dispatcher.Invoke(new Action(Close)));
+  // The new menu is attached before the old one is disposed.
+  var old=tray.ContextMenuStrip; tray.ContextMenuStrip=menu; if(old!=null) old.Dispose();
+  if(bubble!=null) UpdateBubbleMenu();
+ }
+ private void AddResizeHandles(Grid root) {
+  // Edge bits: 1 left, 2 right, 4 top, 8 bottom; four sides, then four corners.
+  int[] order={1,2,4,8,5,6,9,10};
+  foreach(int edges in order) {
+   bool left=(edges&1)!=0,right=(edges&2)!=0,top=(edges&4)!=0,bottom=(edges&8)!=0;
+   bool corner=(left||right)&&(top||bottom);
+   // Side strips are inset 22 pixels at each end, leaving the 22-pixel squares at the corners to
+   // the corner thumbs.
+   Thumb handle=new Thumb(){Width=left||right?(corner?22:7):double.NaN,Height=top||bottom?(corner?22:7):double.NaN,
+    HorizontalAlignment=left?HorizontalAlignment.Left:right?HorizontalAlignment.Right:HorizontalAlignment.Stretch,
+    VerticalAlignment=top?VerticalAlignment.Top:bottom?VerticalAlignment.Bottom:VerticalAlignment.Stretch,
+    Margin=corner?new Thickness(0):(left||right?new Thickness(0,22,0,22):new Thickness(22,0,22,0)),
+    Cursor=corner?((left&&top)||(right&&bottom)?Cursors.SizeNWSE:Cursors.SizeNESW):(left||right?Cursors.SizeWE:Cursors.SizeNS)};
+   // A Transparent background, unlike no background, is hit-testable, so the invisible thumb still
+   // receives drags.
+   handle.Template=(ControlTemplate)System.Windows.Markup.XamlReader.Parse("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><Border Background='Transparent'/></ControlTemplate>");
+   AutomationProperties.SetName(handle,"Resize "+edges);
+   handle.DragDelta+=(s,e)=>ResizeFromEdges(edges,e.HorizontalChange,e.VerticalChange);
+   root.Children.Add(handle);
+  }
+ }
+ private void ResizeFromEdges(int edges,double dx,double dy) {
+  double startWidth=ActualWidth>0?ActualWidth:Width,startHeight=ActualHeight>0?ActualHeight:Height,value;
+  // Dragging a left or top edge moves the window by the size actually lost, so the opposite edge
+  // stays put even at the minimum. With width 400, MinWidth 300 and dx 150, the width becomes 300
+  // and Left grows by 100.
+  if((edges&1)!=0) { value=Math.Max(MinWidth,startWidth-dx); Left+=startWidth-value; Width=value; }
+  else if((edges&2)!=0) Width=Math.Max(MinWidth,startWidth+dx);
+  if((edges&4)!=0) { value=Math.Max(MinHeight,startHeight-dy); Top+=startHeight-value; Height=value; }
+  else if((edges&8)!=0) Height=Math.Max(MinHeight,startHeight+dy);
+  Changed();
+ }
+ private void Collapse(bool animate=true) {
+  // While a license is required and not unlocked, the overlay never collapses.
+  if(licenseRequired && !licenseUnlocked) return;
+  // Collapsing is refused while settings are open, during a transition or while closing.
+  if(collapsed||transitioning||closing||settings!=null) return;
+  manuallyExpanded=false;
+  // Any later Expand bumps transitionId, so a fade that finishes after it finds a stale id and
+  // leaves the window shown.
+  transitioning=true; int id=transitionId=transitionId+1;
+  // The bubble takes the overlay's top-left position before the overlay hides.
+  CreateBubble(); bubble.Left=Left; bubble.Top=Top; Action finish=()=>{ if(id!=transitionId||!transitioning)return; transitioning=false; collapsed=true; Hide(); if(bubble!=null)bubble.Show();}; if(animate)FadeCollapse(finish);else finish();
+ }
+ private void Expand(bool manual=false) {
+  if(closing) return;
+  // The opacity animation is cleared first because a held animation would override setting Opacity
+  // to 1.
+  CancelFade(); transitionId++; transitioning=false; manuallyExpanded=manual; pointerLeft=DateTime.MinValue; last=DateTime.UtcNow; bool wasCollapsed=collapsed||!IsVisible; collapsed=false; if(bubble!=null)bubble.Hide(); surface.BeginAnimation(OpacityProperty,null); surface.Opacity=1; if(!IsVisible)Show();
+  Apply(); if(wasCollapsed)surface.BeginAnimation(OpacityProperty,new DoubleAnimation(0,1,TimeSpan.FromMilliseconds(200)));
+ }
+ /// <summary>
+ /// Only lines that ShouldPopup accepts reset the idle clock. The expansion is non-manual, so the
+ /// idle timeout rather than pointer-leave collapses it again.
+ /// </summary>
+ private void OnArrival() { if(!ShouldPopup(lastParsed))return; last=DateTime.UtcNow; if(collapsed||transitioning)Expand(false); }
+ /// <summary>
+ /// Auto-collapse is off while settings are open or when Seconds is zero or less. A manual
+ /// expansion collapses 0.6 s after the pointer leaves. Otherwise the overlay collapses once
+ /// Seconds pass without a popup-worthy line while it is not hovered.
+ /// </summary>
+ private void UpdateVisibility() { if(licenseRequired && !licenseUnlocked) return; if(settings==null && c.Seconds>0) { bool hover=IsVisible && IsMouseOver && !testing;
+  if(manuallyExpanded&&!hover&&pointerLeft!=DateTime.MinValue&&(DateTime.UtcNow-pointerLeft).TotalSeconds>.6) Collapse(true);
+  else if((DateTime.UtcNow - last).TotalSeconds>=c.Seconds && !hover) Collapse(true); } } 
+ private void Add(string file,string text,ChatLine known=null) {
+  if(licenseRequired && !licenseUnlocked) return;
+  // A line starting with a space continues the previous entry from the same file. It is appended
+  // to that line's body, content and raw content, and the row is repainted. The received counts
+  // are not incremented for it.
+  if(text.StartsWith(" ") && lastBody!=null && lastLineFile==file) {
+   var oldParsed=lastParsed; var first=oldParsed; oldParsed.Body=first.Body+"\n"+text.TrimStart(' ').TrimEnd('\r'); oldParsed.Content=first.Content+"\n"+text.TrimStart(' ').TrimEnd('\r'); if(first.RawContent!=null)oldParsed.RawContent=first.RawContent+"\n"+text.TrimStart(' ').TrimEnd('\r'); RepaintRow((StackPanel)lastBody.Parent); OnArrival(); scroll.ScrollToEnd();
+  } else {
+   ChatLine parsed=known??ChatLine.Parse(text,file);
+   // Consecutive lines from one file by the same sender, with the same type, source and
+   // conversation, share one row without a new header. Group notices and lines with no sender
+   // always start a new row.
+   if(lastBody!=null&&messages.Children.Count>0&&lastLineFile==file&&parsed.Type!="Group Notice"
+    &&!string.IsNullOrEmpty(parsed.Sender)
+    &&parsed.Type==lastParsed.Type
+    &&parsed.SourceType==lastParsed.SourceType&&parsed.ConversationKey==lastParsed.ConversationKey
+    &&parsed.Sender==lastParsed.Sender) {
+    StackPanel parent=(StackPanel)lastBody.Parent;
+    TextBlock continuation=new TextBlock(){Tag=parsed,TextWrapping=TextWrapping.Wrap,FontSize=c.FontSize,Margin=new Thickness(0,6,0,0)};
+    PaintBody(continuation,parsed,false); parent.Children.Add(continuation);
+    lastBody=continuation; lastParsed=parsed; TrimMessages(); scroll.ScrollToEnd();
+    received[parsed.Type]=received[parsed.Type]+1;receivedAt[parsed.Type]=DateTime.Now;
+    OnArrival(); return;
+   }
+   StackPanel row=new StackPanel(){Tag=parsed,Margin=new Thickness(0,0,0,c.Spacing)};
+   DockPanel head=new DockPanel(){LastChildFill=true};
+   head.Children.Add(new Border(){Background=new SolidColorBrush(Color.FromRgb(41,39,37)),CornerRadius=new CornerRadius(4),Padding=new Thickness(5,2,5,2),Margin=new Thickness(0,0,7,0),Child=new TextBlock(){Text=parsed.Type,Foreground=new SolidColorBrush(Color.FromRgb(239,239,239)),FontSize=10}});
+   head.Children.Add(new TextBlock(){Text=parsed.Stamp,FontSize=11,Opacity=.6,VerticalAlignment=VerticalAlignment.Center});
+   PaintTag((Border)head.Children[0]); row.Children.Add(head);
+   var body=new TextBlock(){Tag=parsed,TextWrapping=TextWrapping.Wrap,FontSize=c.FontSize,Margin=new Thickness(0,6,0,0)}; PaintBody(body,parsed,true); row.Children.Add(body);
+   messages.Children.Add(row); lastBody=body; lastLineFile=file; lastParsed=parsed; TrimMessages(); empty.Visibility=Visibility.Collapsed; scroll.ScrollToEnd();
+   received[parsed.Type]=received[parsed.Type]+1;receivedAt[parsed.Type]=DateTime.Now;
+   OnArrival();
+  }
+ }
+ public static string Classify(String path) { // chat=Nearby, (group)=Group, multi-name=Multi, else IM
+  string n=TranscriptName(path);
+  if(Regex.IsMatch(n,"^chat$",RegexOptions.IgnoreCase)) return "Nearby Chat";
+  // "(group)" is looked for in the raw file name, not in the name from TranscriptName.
+  if(Path.GetFileNameWithoutExtension(path).IndexOf("(group)",StringComparison.OrdinalIgnoreCase)>=0) return "Group";
+  return IsMultiName(n)?"Multi":"IM";
+ }
+ /// <summary>
+ /// History and error files sit beside the transcripts and are never tailed.
+ /// </summary>
+ static bool IsTranscript(FileInfo file) => !file.Name.EndsWith("_history.txt",StringComparison.OrdinalIgnoreCase) && !file.Name.Equals("error.txt",StringComparison.OrdinalIgnoreCase);
+ private void Baseline() {
+  if(transcriptWatcher!=null) { transcriptWatcher.Dispose(); transcriptWatcher=null; }
+  changedTranscripts.Clear(); activeTranscripts.Clear(); nextTranscriptScan=DateTime.MinValue; tails.Clear(); sourceHeads.Clear(); sourceHidden.Clear(); sessionStart=DateTime.UtcNow;
+  if(!Directory.Exists(c.Folder)) return;
+  // Watcher events arrive on worker threads and may fire after Baseline has replaced the watcher;
+  // the ReferenceEquals check drops events from an old one.
+  try { transcriptWatcher=new FileSystemWatcher(c.Folder,"*.txt"){NotifyFilter=NotifyFilters.FileName|NotifyFilters.Size|NotifyFilters.LastWrite}; transcriptWatcher.Changed+=(s,e)=>{if(ReferenceEquals(transcriptWatcher,s))changedTranscripts[e.FullPath]=0;}; transcriptWatcher.Created+=(s,e)=>{if(ReferenceEquals(transcriptWatcher,s))changedTranscripts[e.FullPath]=0;};
+   transcriptWatcher.Renamed+=(s,e)=>{if(ReferenceEquals(transcriptWatcher,s)){changedTranscripts[e.OldFullPath]=0;changedTranscripts[e.FullPath]=0;}}; transcriptWatcher.EnableRaisingEvents=true; } catch(IOException) { } catch(UnauthorizedAccessException) { } catch(ArgumentException) { }
+  // Tails start at each file's current length, so only text appended after this call is shown and
+  // existing history is not replayed.
+  try { foreach(var file in new DirectoryInfo(c.Folder).GetFiles("*.txt").Where(IsTranscript)) tails[file.FullName]=new Tail{Position=file.Length}; } catch(IOException) { } catch(UnauthorizedAccessException) { }
+ }
+}
