@@ -113,6 +113,12 @@ internal static partial class Native
         void GetSelectedItems(out IntPtr results);
     }
     /// <summary>
+    /// The shell's file dialog class (CLSID_FileOpenDialog), created through COM and used through
+    /// IFileOpenDialog.
+    /// </summary>
+    [ComImport, Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")]
+    private class FileOpenDialog { }
+    /// <summary>
     /// Slot order must match the native IShellItem vtable, as above.
     /// </summary>
     [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown),

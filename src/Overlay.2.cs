@@ -175,6 +175,47 @@ public partial class Overlay : Window {
         Expand(true); Changed();
         UpdateSourceHint();
     }
+    // The licence statuses are kept in English; each is a translation key, and zh-TW has its own text.
+    static readonly Dictionary<string, string> LicenseStatusChinese = new Dictionary<string, string> {
+        { "Please choose the chat log folder named \"name_lastname\" or \"name lastname\"", "請選擇名為「name_lastname」或「name lastname」的聊天紀錄資料夾" },
+        { "Choose your chat log folder to unlock.", "請選擇聊天紀錄資料夾以解鎖。" },
+        { "Checking license…", "正在檢查授權…" },
+        { "No license found. Please click the Register button on your license HUD, and choose the folder again", "找不到授權。請點擊授權 HUD 上的 Register 按鈕，然後再次選擇資料夾" },
+        { "No license found or server unavailable. Click Register on your license HUD, then choose the folder again.", "找不到授權或伺服器無法連線。請點擊授權 HUD 上的 Register，然後再次選擇資料夾。" }
+    };
+    string LocalizedLicenseStatus() {
+        string chinese;
+        return LicenseStatusChinese.TryGetValue(licenseStatus, out chinese) ? T(chinese, licenseStatus) : licenseStatus;
+    }
+    /// <summary>
+    /// Only an account folder can unlock: through its cached licence, or, when online, through the
+    /// licence endpoint, asked off the UI thread. The main window, an open settings window and the
+    /// look follow the result.
+    /// </summary>
+    async void RefreshLicense(bool online) {
+        string folder = c.Folder;
+        licenseUnlocked = false;
+        if (!LicenseAccess.IsAccountFolder(folder)) licenseStatus = "Please choose the chat log folder named \"name_lastname\" or \"name lastname\"";
+        else if (LicenseAccess.Cached(LicenseAccess.Account(folder))) { licenseUnlocked = true; licenseStatus = ""; }
+        else if (!online) licenseStatus = "Choose your chat log folder to unlock.";
+        else {
+            licenseStatus = "Checking license…";
+            LicenseChanged();
+            string status = "";
+            try { await System.Threading.Tasks.Task.Run(delegate { LicenseAccess.Activate(LicenseAccess.Account(folder)); }); }
+            catch (LicenseAccess.Rejected) { status = "No license found. Please click the Register button on your license HUD, and choose the folder again"; }
+            catch (Exception) { status = "No license found or server unavailable. Click Register on your license HUD, then choose the folder again."; }
+            // A folder chosen again while this check ran is settled by its own check.
+            if (folder != c.Folder || closing) return;
+            licenseUnlocked = status == ""; licenseStatus = status;
+        }
+        LicenseChanged();
+    }
+    void LicenseChanged() {
+        LocalizeMain();
+        if (settings != null) BuildSettings();
+        Apply();
+    }
     void Load() {
         try {
             XElement root = XDocument.Load(configPath).Root;
@@ -281,19 +322,43 @@ public partial class Overlay : Window {
             button.IsEnabled = false;
             // The download runs on the thread pool. The await resumes on the UI thread, so the
             // button can be updated afterwards.
-            byte[] data = await System.Threading.Tasks.Task.Run(delegate {
-                string label;
-                return Curl.Get(UpdateUrl, out label);
+            AutoUpdater.Release release = await System.Threading.Tasks.Task.Run(delegate {
+                return AutoUpdater.Check();
             });
-            if (data != null) {
-                XElement root = XDocument.Parse(System.Text.Encoding.UTF8.GetString(data)).Root;
-                string latest = (string)root.Attribute("version");
-                // When a newer version exists, the label is left unchanged here.
+            if (release != null) {
+                string latest = release.Version;
+                // When a newer version exists, the user is asked whether to install it.
                 if (!IsNewerVersion(latest, typeof(Overlay).Assembly.GetName().Version))
                     button.Content = T("已是最新版本", "You’re up to date");
+                else if (MessageBox.Show(Window.GetWindow(button) ?? this, string.Format(T("有新版本 {0}，要下載並更新嗎？程式會自動重新啟動。", "Version {0} is available. Download and update? The app will restart automatically."), latest),
+                    "SL Chat Overlay", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                    await InstallUpdate(button, release);
             } else if (button.Content.ToString() == T("檢查更新中", "Checking for updates")) button.Content = T("檢查更新", "Check for updates");
         } catch { if (button.Content.ToString() == T("檢查更新中", "Checking for updates")) button.Content = T("檢查更新", "Check for updates"); }
         finally { button.IsEnabled = true; }
+    }
+    /// <summary>
+    /// Downloads and verifies the release, then hands over to the copied helper and closes, so the
+    /// helper can replace this exe and start it again. Long work stays off the UI thread; a failure
+    /// keeps the current app and gives the button back.
+    /// </summary>
+    async System.Threading.Tasks.Task InstallUpdate(Button button, AutoUpdater.Release release) {
+        string downloading = T("下載中…", "Downloading…"), language = c.Language;
+        try {
+            button.Content = downloading;
+            Progress<int> progress = new Progress<int>(percent => button.Content = downloading + " " + percent + "%");
+            string dir = await System.Threading.Tasks.Task.Run(() => AutoUpdater.Download(release, progress, System.Threading.CancellationToken.None));
+            button.Content = T("更新中…", "Updating…");
+            await System.Threading.Tasks.Task.Run(delegate {
+                AutoUpdater.Prepare(dir, release, AutoUpdater.CurrentExe, language);
+                AutoUpdater.WaitForWorker(dir, AutoUpdater.StartWorker(dir));
+            });
+            Close();
+        } catch (Exception) {
+            MessageBox.Show(Window.GetWindow(button) ?? this, T("無法完成更新，已保留目前的程式。請檢查網路連線與資料夾寫入權限後再試一次。", "Update could not be completed. Your current app is kept. Check your connection and folder write permissions, then try again."),
+                "SL Chat Overlay", MessageBoxButton.OK, MessageBoxImage.Warning);
+            button.Content = T("檢查更新", "Check for updates");
+        }
     }
     internal static bool IsNewerVersion(string latest, Version current) {
         Version parsed;
@@ -340,6 +405,32 @@ public partial class Overlay : Window {
         };
         email.Inlines.Add(link2);
         right.Children.Add(email);
+    }
+    /// <summary>
+    /// While a licence is required and locked, adds the licence card, with its status in a colour
+    /// of its own, the folder tips and the folder button, and returns true. Otherwise adds nothing.
+    /// </summary>
+    bool BuildLicenseSettings(StackPanel panel) {
+        if (!licenseRequired || licenseUnlocked) return false;
+        StackPanel card = Ui.Card(panel, T("授權", "License"), "");
+        TextBlock status = Ui.Text(LocalizedLicenseStatus(), 12, new SolidColorBrush(Color.FromRgb(199, 167, 128)));
+        status.FontWeight = FontWeights.Bold;
+        status.Margin = new Thickness(0, 6, 0, 8);
+        card.Children.Add(status);
+        FolderTips(card, true);
+        Button browse = Ui.Button(T("選擇聊天紀錄資料夾", "Choose chat log folder"), Browse);
+        browse.Margin = new Thickness(0, 12, 0, 0);
+        card.Children.Add(browse);
+        return true;
+    }
+    void FolderTips(Panel panel, bool licenseRequired) {
+        TextBlock tip = Ui.Text("• " + T("請在 SL viewer Preferences → Network & Files → Directories → Conversation logs and transcripts location 找到聊天紀錄資料夾。", "Find your log folder in SL viewer Preferences → Network & Files → Directories → Conversation logs and transcripts location."), 11, Ui.Muted);
+        tip.Margin = new Thickness(0, 4, 0, 5);
+        PreviewHint(panel, tip, "ViewerSettingsFolder.png");
+        if (!licenseRequired) return;
+        TextBlock rename = Ui.Text("• " + T("改名後，請點擊授權 HUD 上的 Register 更新註冊，再重新選擇新的資料夾。", "After a name change, click Register on your license HUD to update your registration, then choose your new folder again."), 11, Ui.Muted);
+        rename.Margin = new Thickness(0, 0, 0, 5);
+        panel.Children.Add(rename);
     }
     void PreviewHint(Panel panel, TextBlock hint, bool nearby) {
         PreviewHint(panel, hint, nearby ? "ViewerSettingsNearby.png" : "ViewerSettings.png");
@@ -419,6 +510,7 @@ public partial class Overlay : Window {
         if (Directory.Exists(firestorm)) return firestorm;
         return roaming;
     }
+    void Browse() { ChooseLogFolder(); }
     void ChooseLogFolder() {
         try {
             string selected = Native.PickFolder(new WindowInteropHelper(settings).Handle, InitialLogFolder(), T("選擇 SL viewer 聊天紀錄資料夾", "Choose SL viewer chat log folder"), T("選擇此資料夾", "Select folder"));

@@ -110,7 +110,7 @@ public partial class Overlay : Window
 
     void AppearanceUpdateTest()
     {
-        const string manifest="{\"project\":\""+LicenseAccess.Project()+"\",\"key\":\"latest_version\",\"value\":\"1.1\"}";
+        string manifest="{\"project\":\""+LicenseAccess.Project()+"\",\"key\":\"latest_version\",\"value\":\"1.1\"}";
         Require(LicenseAccess.ParsePublicConfig(manifest,"latest_version")=="1.1","public config version parsed");
         bool rejected=false;
         // The manifest's key is latest_version, so asking for another key must throw.
@@ -191,7 +191,7 @@ public partial class Overlay : Window
         Require(aboutRight.Margin.Left==8,"About right column aligns with right color bars");
         var contactText=aboutRight.Children.OfType<TextBlock>().Last();
         var contactLink=contactText.Inlines.OfType<Hyperlink>().Single();
-        Require(contactLink.NavigateUri.AbsoluteUri=="mailto:support@maker.example" && contactLink.TextDecorations.Any(d=>d.Location==TextDecorationLocation.Underline) && contactLink.Foreground==contactText.Foreground,"email is underlined mailto and follows text color");
+        Require(contactLink.NavigateUri.AbsoluteUri=="mailto:contact@store.example" && contactLink.TextDecorations.Any(d=>d.Location==TextDecorationLocation.Underline) && contactLink.Foreground==contactText.Foreground,"email is underlined mailto and follows text color");
         settings.Close();
         string oldLicense=licenseStatus;
         licenseStatus="Please choose the chat log folder named \"name_lastname\" or \"name lastname\"";

@@ -111,6 +111,37 @@ public partial class Overlay : Window
         test.Start();
     }
 
+    // IntegrationTest's steps, each through the code the settings window and the folder chooser use.
+    void ShowSettings() { OpenSettings(); }
+    void SelectFolder(string dir) { ResetFolder(dir); }
+    void ToggleNearby() { c.Nearby = !c.Nearby; PruneHidden(); Changed(); if (settings != null) BuildSettings(); }
+    void CloseSettings() { if (settings != null) settings.Close(); }
+    /// <summary>
+    /// Applies the hide filters to the lines shown and brings the settings card that holds them
+    /// into view.
+    /// </summary>
+    void Filters()
+    {
+        PruneHidden();
+        if (settingsScroll == null) return;
+        Border card = ((Panel)settingsScroll.Content).Children.OfType<Border>().FirstOrDefault(b => ((Panel)b.Child).Children.OfType<System.Windows.Controls.CheckBox>().Any());
+        if (card != null) card.BringIntoView();
+    }
+    /// <summary>
+    /// Shows one message with these values as a transcript line would: the tag is its file and
+    /// conversation, the colour paints its text, and a type without a counter gets one.
+    /// </summary>
+    void Add(string type, string sender, string text, string source, string tag, string colour, DateTime? time = null)
+    {
+        DateTime stamp = (time ?? DateTime.UtcNow).ToLocalTime();
+        ChatLine line = new ChatLine { Type = type, SourceType = source, Sender = sender, Content = text, Body = sender + ": " + text, Conversation = tag, ConversationKey = tag,
+            Stamp = stamp.ToString("yyyy.MM.dd HH:mm tt", System.Globalization.CultureInfo.InvariantCulture) };
+        if (!received.ContainsKey(type)) received[type] = 0;
+        Add(tag, "[" + stamp.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) + "] " + sender + ": " + text, line);
+        System.Windows.Media.Color color;
+        if (lastBody != null && lastBody.Tag == line && TryHex(colour, out color)) lastBody.Foreground = new SolidColorBrush(color);
+    }
+
     /// <summary>
     /// Keys are the language code, a "|", and the exact English text, for example "ja|Done". The
     /// English text must match the UI string character for character, including spaces and arrows.
@@ -270,5 +301,81 @@ public partial class Overlay : Window
         // Runs after the Japanese and Korean entries are already in the dictionary.
         AddEuropeanLanguages(t);
         return t;
+    }
+    /// <summary>
+    /// One row of screen pixels. CaptureBlt takes layered windows, such as the overlay, into the copy.
+    /// </summary>
+    static System.Drawing.Color[] ScreenRow(int left, int top, int width)
+    {
+        using (Bitmap row = new Bitmap(width, 1))
+        {
+            using (Graphics graphics = Graphics.FromImage(row))
+                graphics.CopyFromScreen(left, top, 0, 0, new System.Drawing.Size(width, 1), CopyPixelOperation.SourceCopy | CopyPixelOperation.CaptureBlt);
+            return Enumerable.Range(0, width).Select(x => row.GetPixel(x, 0)).ToArray();
+        }
+    }
+    static double Luminance(System.Drawing.Color color) { return Luminance(System.Windows.Media.Color.FromRgb(color.R, color.G, color.B)); }
+
+    private sealed partial class FadeCheck
+    {
+        System.Drawing.Point spot;
+        readonly List<System.Drawing.Color> samples = new List<System.Drawing.Color>();
+        /// <summary>
+        /// Step 0 starts the collapse. Every tick samples a blank spot of the overlay until it has
+        /// collapsed; the samples must move from the overlay's colour to the orange-red behind it
+        /// without jumping back.
+        /// </summary>
+        public void Tick(object sender, EventArgs e)
+        {
+            if (step == 0)
+            {
+                System.Windows.Point point = owner.PointToScreen(new System.Windows.Point(owner.ActualWidth / 2, owner.ActualHeight - 4));
+                spot = new System.Drawing.Point((int)point.X, (int)point.Y);
+                samples.Add(ScreenRow(spot.X, spot.Y, 1)[0]);
+                owner.Collapse(true);
+            }
+            else samples.Add(ScreenRow(spot.X, spot.Y, 1)[0]);
+            // About three seconds at most for the fade.
+            if (!owner.collapsed && ++step < 100) return;
+            check.Stop();
+            System.Drawing.Color target = System.Drawing.Color.OrangeRed;
+            double[] distance = samples.Select(x => Math.Sqrt(Math.Pow(x.R - target.R, 2) + Math.Pow(x.G - target.G, 2) + Math.Pow(x.B - target.B, 2))).ToArray();
+            bool steady = true;
+            for (int i = 1; i < distance.Length; i++) steady &= distance[i] <= distance[i - 1] + 12;
+            bool pass = owner.collapsed && distance[0] > 40 && distance[distance.Length - 1] < 40 && steady;
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test-fixtures", "fade-result.txt"), (pass ? "PASS" : "FAIL") +
+                ": collapsed=" + owner.collapsed + ", samples " + string.Join(" ", samples.Select(x => "#" + x.R.ToString("X2") + x.G.ToString("X2") + x.B.ToString("X2"))));
+            if (!pass) Environment.ExitCode = 1;
+            behind.Close(); owner.Close();
+        }
+    }
+
+    private sealed partial class GlassCheck
+    {
+        /// <summary>
+        /// The first tick gives the backdrop a second to settle. The next samples the stripes along a
+        /// blank row through the overlay and along a row just above it: the frosted backdrop must
+        /// soften their sharpest step well beyond what the 15% tint alone does.
+        /// </summary>
+        public void Tick(object sender, EventArgs e)
+        {
+            if (step++ == 0) return;
+            check.Stop();
+            System.Windows.Point through = owner.PointToScreen(new System.Windows.Point(12, owner.ActualHeight - 4));
+            System.Windows.Point beside = owner.PointToScreen(new System.Windows.Point(12, -15));
+            int width = (int)(owner.PointToScreen(new System.Windows.Point(owner.ActualWidth - 12, 0)).X - through.X);
+            double seen = SharpestStep(ScreenRow((int)through.X, (int)through.Y, width)), bare = SharpestStep(ScreenRow((int)beside.X, (int)beside.Y, width));
+            bool pass = bare > 0 && seen < bare * 0.7;
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test-fixtures", "glass-result.txt"), (pass ? "PASS" : "FAIL") +
+                ": sharpest stripe step through the overlay " + seen.ToString("F1") + ", beside it " + bare.ToString("F1"));
+            if (!pass) Environment.ExitCode = 1;
+            behind.Close(); owner.Close();
+        }
+        static double SharpestStep(System.Drawing.Color[] row)
+        {
+            double most = 0;
+            for (int x = 1; x < row.Length; x++) most = Math.Max(most, Math.Abs(Luminance(row[x]) - Luminance(row[x - 1])));
+            return most;
+        }
     }
 }

@@ -338,4 +338,55 @@ public partial class Overlay : Window
         SetWindowBackdrop(settings, false);
         RoundWindow(settings, 8);
     }
+    /// <summary>
+    /// Raises every text size the settings window sets by one point, once per built window: the
+    /// shell is new with each BuildSettings, and its Tag records the pass.
+    /// </summary>
+    static void IncreaseSettingsFonts(Border panel)
+    {
+        if (Equals(panel.Tag, "Fonts raised")) return;
+        panel.Tag = "Fonts raised";
+        foreach (TextBlock text in LogicalDescendants(panel).OfType<TextBlock>())
+            if (text.ReadLocalValue(TextBlock.FontSizeProperty) != DependencyProperty.UnsetValue) text.FontSize += 1;
+    }
+    /// <summary>
+    /// Recolours the settings content for the overlay's background. Texts drawn in Ui.Ink or
+    /// Ui.Muted are pointed at the root's ink and muted brushes, so every later pass recolours them
+    /// by replacing those two. Unselected buttons, text boxes and cards follow light or dark;
+    /// selected buttons keep their accent, and what has a colour of its own (the licence status, the
+    /// tick) is left alone.
+    /// </summary>
+    void ThemeChildren(Border root, Brush ink, Brush muted, bool lightText)
+    {
+        root.Resources["SettingsInk"] = ink;
+        root.Resources["SettingsMuted"] = muted;
+        Brush box = lightText ? new SolidColorBrush(Color.FromArgb(34, 255, 255, 255)) : (Brush)Brushes.White;
+        foreach (DependencyObject child in LogicalDescendants(root))
+        {
+            TextBlock text = child as TextBlock;
+            Control control = child as Control;
+            Border card = child as Border;
+            if (text != null && (text.Foreground == Ui.Ink || text.Foreground == Ui.Muted))
+                text.SetResourceReference(TextBlock.ForegroundProperty, text.Foreground == Ui.Ink ? "SettingsInk" : "SettingsMuted");
+            else if (control is CheckBox) control.Foreground = ink;
+            else if ((control is Button && !Equals(control.Tag, true)) || control is TextBox)
+            {
+                control.Background = box; control.Foreground = ink;
+                if (control is TextBox) ((TextBox)control).CaretBrush = ink;
+            }
+            else if (card != null && card.Child is StackPanel)
+            {
+                card.Background = lightText ? new SolidColorBrush(Color.FromArgb(22, 255, 255, 255)) : new SolidColorBrush(Color.FromRgb(246, 247, 249));
+                card.BorderBrush = lightText ? box : Brushes.White;
+            }
+        }
+    }
+    static IEnumerable<DependencyObject> LogicalDescendants(DependencyObject root)
+    {
+        foreach (DependencyObject child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
+        {
+            yield return child;
+            foreach (DependencyObject inner in LogicalDescendants(child)) yield return inner;
+        }
+    }
 }

@@ -17,7 +17,7 @@ public partial class Overlay : Window {
   /// ticks that give log polling and the collapse timer time to act. Any failed Require or
   /// exception lands in the catch, which records FAIL.
   /// </summary>
-  void SelfTest() {
+  void TimedSelfTest() {
     string dir = AppDomain.CurrentDomain.BaseDirectory;
     selfTestTimer = new System.Windows.Threading.DispatcherTimer();
     selfTestTimer.Interval = TimeSpan.FromMilliseconds(250);

@@ -45,6 +45,7 @@ partial class Overlay {
   var licenseCheck=new System.Windows.Shapes.Path{Data=Geometry.Parse("M0,6 L4,10 L13,0"),Stroke=Brushes.White,StrokeThickness=2.5,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,StrokeLineJoin=PenLineJoin.Round,Width=15,Height=13,Margin=new Thickness(10,0,2,0),VerticalAlignment=VerticalAlignment.Center,Visibility=licenseRequired&&licenseUnlocked&&LicenseAccess.IsAccountFolder(c.Folder)?Visibility.Visible:Visibility.Collapsed};
   AutomationProperties.SetName(licenseCheck,T("授權已啟用（離線）","License active (offline)"));
   Grid.SetColumn(licenseCheck,1);folderContent.Children.Add(licenseCheck);browse.Content=folderContent;browse.HorizontalContentAlignment=HorizontalAlignment.Stretch;browse.Padding=new Thickness(10);browse.Margin=new Thickness(0,12,0,0);browse.ToolTip=T("選擇資料夾","Choose folder");AutomationProperties.SetName(browse,(string)browse.ToolTip);sources.Children.Add(browse);
+  sourceHint=Ui.Text("",11,Ui.Muted);sourceHint.Margin=new Thickness(0,8,0,0);sources.Children.Add(sourceHint);UpdateSourceHint();
   var message=Ui.Card(panel,T("訊息與通知","Messages and notices"),"");var nearbyTip=Ui.Text("• "+T("請在 SL viewer Preferences → Privacy → Logs & Transcripts 必須開啟 Save nearby chat transcript，才能讀取附近聊天。","For Nearby Chat, you must enable Save nearby chat transcript in SL viewer Preferences → Privacy → Logs & Transcripts."),11,Ui.Muted);nearbyTip.Margin=new Thickness(0,4,0,5);RequiredHint(nearbyTip,T("必須開啟","must enable"));PreviewHint(message,nearbyTip,true);var privateTip=Ui.Text("• "+T("IM／群組需要在 SL viewer Preferences → Privacy → Logs & Transcripts 必須設定 Save 為 Log and transcripts。","For IM / Group, you must set SL viewer Preferences → Privacy → Logs & Transcripts → Save to Log and transcripts."),11,Ui.Muted);privateTip.Margin=new Thickness(0,0,0,10);RequiredHint(privateTip,T("必須設定","must set"));PreviewHint(message,privateTip,false);
   SourceOption(message,"Nearby Chat",c.Nearby,v=>{c.Nearby=v;PruneHidden();Changed();});SourceOption(message,"Multi",c.Multi,v=>{c.Multi=v;PruneHidden();Changed();});SourceOption(message,"IM",c.IM,v=>{c.IM=v;PruneHidden();Changed();});SourceOption(message,"Group Chat",c.Group,v=>{c.Group=v;PruneHidden();Changed();});SourceOption(message,"Group Notice",c.GroupNotice,v=>{c.GroupNotice=v;PruneHidden();Changed();});
   // The divider follows the window's Foreground, so it matches whichever theme is applied.
@@ -85,7 +86,7 @@ timeGrid.Children.Add(button);}
   var palette=new UniformGrid{Columns=2};text.Children.Add(palette);var types=new[]{"Nearby Chat","Multi","IM","Group Chat","Group Notice","Notice"};var names=new[]{"附近聊天","多人聊天","私訊","群組聊天","群組通知","系統通知"};
   for(int i=0;i<types.Length;i++){var type=types[i];var cell=new StackPanel{Margin=new Thickness(i%2==0?0:8,0,i%2==0?8:0,8)};palette.Children.Add(cell);
    // "Multi" gets its own label pair instead of names[i].
-   ColorPalette(cell,type=="Multi"?T("多人聊天","Multi-Person"):T(names[i],type),MessageColor(type),v=>{c.MessageColors[type]=Hex(v);Apply();Changed();});}
+   ColorPalette(cell,type=="Multi"?T("多人聊天","Multi-Person"):T(names[i],type),MessageColor(type),v=>{SetMessageColor(type,Hex(v));Apply();Changed();});}
   // The name color is stored as separate hue, saturation and brightness values, not as hex.
   var nameCell=new StackPanel{Margin=new Thickness(0,0,8,8)};palette.Children.Add(nameCell);ColorPalette(nameCell,T("人名顏色","Name color"),Hsb(c.NH,c.NS,c.NB),v=>{double h,s,b;ColorHsb(v,out h,out s,out b);c.NH=h;c.NS=s;c.NB=b;Apply();Changed();});
   // Invariant culture keeps the preview timestamp format the same in every locale.
@@ -123,6 +124,15 @@ timeGrid.Children.Add(button);}
   h=span==0?0:top==color.R?60*(((color.G-color.B)/span)%6):top==color.G?60*((color.B-color.R)/span+2):60*((color.R-color.G)/span+4);if(h<0)h+=360;
  }
  /// <summary>
+ /// HSB to a colour, the inverse of ColorHsb: hue 0..360, saturation and brightness 0..100. For
+ /// example, (180, 24.78, 90.2) gives #ADE6E6.
+ /// </summary>
+ static Color Hsb(double h,double s,double b){
+  h=(h%360+360)%360/60;int sector=(int)h%6;double f=h-Math.Floor(h),v=b/100*255,p=v*(1-s/100),q=v*(1-s/100*f),t=v*(1-s/100*(1-f));
+  double[] rgb=sector==0?new[]{v,t,p}:sector==1?new[]{q,v,p}:sector==2?new[]{p,v,t}:sector==3?new[]{p,q,v}:sector==4?new[]{t,p,v}:new[]{v,p,q};
+  return Color.FromRgb((byte)Math.Round(rgb[0]),(byte)Math.Round(rgb[1]),(byte)Math.Round(rgb[2]));
+ }
+ /// <summary>
  /// The Replace adds the x: namespace next to the default one, so x:Name and x:Static in the
  /// template resolve. The thumb takes its fill from the slider's Foreground and the bar from its
  /// Background.
@@ -135,11 +145,15 @@ timeGrid.Children.Add(button);}
   var sliders=new StackPanel{Tag="HSB bars"};parent.Children.Add(sliders);Slider hue=ColorBar(360,h),sat=ColorBar(100,s),bri=ColorBar(100,b);sliders.Children.Add(hue);sliders.Children.Add(sat);sliders.Children.Add(bri);var updating=false;
   // The updating flag is raised while the bars are repainted, so choose never reports a color
   // while it is up.
-  Action paint=delegate{limits(hex);updating=true;track(hue,new[]{Color.FromRgb(255,0,0),Color.FromRgb(255,255,0),Color.FromRgb(0,255,0),Color.FromRgb(0,255,255),Color.FromRgb(0,0,255),Color.FromRgb(255,0,255),Color.FromRgb(255,0,0)});track(sat,new[]{MediaColor(hue.Value,0,bri.Value),MediaColor(hue.Value,100,bri.Value)});track(bri,new[]{Colors.Black,MediaColor(hue.Value,sat.Value,100)});updating=false;};
-  Action choose=delegate{if(!updating)changed(MediaColor(hue.Value,sat.Value,bri.Value));};
-  HexInput(hex,()=>MediaColor(hue.Value,sat.Value,bri.Value),v=>{ColorHsb(v,out h,out s,out b);hue.Value=h;sat.Value=s;bri.Value=b;paint();choose();});
+  Action paint=delegate{limits(hex);updating=true;track(hue,new[]{Color.FromRgb(255,0,0),Color.FromRgb(255,255,0),Color.FromRgb(0,255,0),Color.FromRgb(0,255,255),Color.FromRgb(0,0,255),Color.FromRgb(255,0,255),Color.FromRgb(255,0,0)});track(sat,new[]{Hsb(hue.Value,0,bri.Value),Hsb(hue.Value,100,bri.Value)});track(bri,new[]{Colors.Black,Hsb(hue.Value,sat.Value,100)});updating=false;};
+  Action choose=delegate{if(!updating)changed(Hsb(hue.Value,sat.Value,bri.Value));};
+  HexInput(hex,()=>Hsb(hue.Value,sat.Value,bri.Value),v=>{ColorHsb(v,out h,out s,out b);hue.Value=h;sat.Value=s;bri.Value=b;paint();choose();});
   foreach(var slider in new[]{hue,sat,bri})slider.ValueChanged+=(sender,e)=>{if(!updating){paint();choose();}};
   paint();
+  // limits puts the current colour in the HEX box beside the bars; track gives a bar its gradient
+  // and paints its thumb, the slider's Foreground, in the current colour.
+  void limits(Panel box){((Panel)box.Children[0]).Children.OfType<TextBox>().Single().Text=Hex(Hsb(hue.Value,sat.Value,bri.Value));}
+  void track(Slider bar,Color[] colours){var gradient=new LinearGradientBrush{StartPoint=new Point(0,.5),EndPoint=new Point(1,.5)};for(int i=0;i<colours.Length;i++)gradient.GradientStops.Add(new GradientStop(colours[i],i/(colours.Length-1.0)));bar.Background=gradient;bar.Foreground=new SolidColorBrush(Hsb(hue.Value,sat.Value,bri.Value));}
  }
  /// <summary>
  /// This strips leading underscores, the extension and a trailing -NNNN-NN or -NNNN-NN-NN suffix,

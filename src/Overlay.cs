@@ -48,6 +48,100 @@ using ToolTip=System.Windows.Controls.ToolTip;
 using ToolStripMenuItem=System.Windows.Forms.ToolStripMenuItem;
 
 public partial class Overlay : Window {
+ // Settings as loaded from configPath; the tests swap both for fixtures.
+ Config c=new Config(); string configPath;
+ Window settings,bubble; ScrollViewer settingsScroll,scroll; StackPanel messages,emptyHelp; Border surface; Border[] graySwatches;
+ TextBlock empty,lockGlyph,sourceHint,lastBody; Button gear,close; NotifyIcon tray; Timer timer,saveTimer; AnimationClock fade;
+ // Tailing state per transcript path. The watcher flags changes from its own threads, hence the concurrent set.
+ FileSystemWatcher transcriptWatcher; ConcurrentDictionary<string,byte> changedTranscripts=new ConcurrentDictionary<string,byte>(StringComparer.OrdinalIgnoreCase);
+ Dictionary<string,Tail> tails=new Dictionary<string,Tail>(StringComparer.OrdinalIgnoreCase);
+ Dictionary<string,ChatLine> sourceHeads=new Dictionary<string,ChatLine>(StringComparer.OrdinalIgnoreCase);
+ Dictionary<string,bool> sourceHidden=new Dictionary<string,bool>(StringComparer.OrdinalIgnoreCase);
+ Dictionary<string,DateTime> activeTranscripts=new Dictionary<string,DateTime>(StringComparer.OrdinalIgnoreCase);
+ // This session's counts, with a key for every type ChatLine.Parse gives, since Add counts without a check.
+ Dictionary<string,int> received=new Dictionary<string,int>{{"Nearby Chat",0},{"Multi",0},{"IM",0},{"Group Chat",0},{"Group Notice",0},{"Notice",0}};
+ Dictionary<string,DateTime> receivedAt=new Dictionary<string,DateTime>();
+ Dictionary<string,System.Windows.Media.Imaging.BitmapImage> sourcePreviews=new Dictionary<string,System.Windows.Media.Imaging.BitmapImage>();
+ static readonly Dictionary<string,string> Translations=MakeTranslations();
+ static readonly string[] EmojiFontFallbacks={"Segoe UI Emoji","Segoe UI Symbol","Segoe UI"};
+ ChatLine lastParsed; string lastLineFile,readError="",licenseStatus="";
+ bool licenseRequired=LicenseAccess.Required,licenseUnlocked,collapsed,transitioning,manuallyExpanded,closing,testing,demoMode,testFirestormForeground;
+ int transitionId; DateTime last=DateTime.UtcNow,pointerLeft,nextTranscriptScan,sessionStart,nameRefresh;
+ internal Overlay(string configPath) {
+  this.configPath=configPath; Load();
+  // Title is what SingleInstance.Signal looks for. MinWidth and MinHeight are the floors Load clamps to.
+  Title="SL Chat Overlay"; WindowStyle=WindowStyle.None; AllowsTransparency=true; Background=Brushes.Transparent; ResizeMode=ResizeMode.NoResize; Topmost=true; ShowInTaskbar=false;
+  Icon=IconAssets.Image(false); FontFamily=new FontFamily("Segoe UI"); MinWidth=300; MinHeight=170; Left=c.X; Top=c.Y; Width=c.W; Height=c.H;
+  var header=new Grid{Background=Brushes.Transparent,Margin=new Thickness(0,0,0,8)};
+  foreach(var width in new[]{new GridLength(1,GridUnitType.Star),GridLength.Auto,GridLength.Auto,GridLength.Auto}) header.ColumnDefinitions.Add(new ColumnDefinition{Width=width});
+  header.Children.Add(new TextBlock{Text="SL Chat Overlay",FontSize=13,FontWeight=FontWeights.SemiBold,VerticalAlignment=VerticalAlignment.Center});
+  lockGlyph=new TextBlock{Text="🔒",FontSize=12,Margin=new Thickness(6,0,6,0),VerticalAlignment=VerticalAlignment.Center}; Grid.SetColumn(lockGlyph,1); header.Children.Add(lockGlyph);
+  gear=HeaderButton("⚙",OpenSettings); Grid.SetColumn(gear,2); header.Children.Add(gear);
+  close=HeaderButton("✕",Close); Grid.SetColumn(close,3); header.Children.Add(close);
+  header.MouseLeftButtonDown+=(s,e)=>{if(e.ButtonState==MouseButtonState.Pressed)DragMove();};
+  messages=new StackPanel(); scroll=new ScrollViewer{Content=messages,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled}; Grid.SetRow(scroll,1);
+  // The help rows sit in one panel with the heading and hide with it once Add collapses empty,
+  // whatever visibility BuildEmptyHelp gave them.
+  empty=new TextBlock{FontSize=13,TextWrapping=TextWrapping.Wrap}; emptyHelp=new StackPanel{Margin=new Thickness(0,10,0,0)};
+  var emptyState=new StackPanel{VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,6,0)}; emptyState.Children.Add(empty); emptyState.Children.Add(emptyHelp); Grid.SetRow(emptyState,1);
+  emptyState.SetBinding(VisibilityProperty,new System.Windows.Data.Binding("Visibility"){Source=empty});
+  var layout=new Grid(); layout.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto}); layout.RowDefinitions.Add(new RowDefinition());
+  layout.Children.Add(header); layout.Children.Add(scroll); layout.Children.Add(emptyState);
+  // The window's region owns the rounded corners, so the surface itself stays square.
+  surface=new Border{CornerRadius=new CornerRadius(0),Padding=new Thickness(14,10,8,10),Child=layout};
+  var root=new Grid(); root.Children.Add(surface); AddResizeHandles(root); Content=root;
+  timer=new Timer{Interval=TimeSpan.FromMilliseconds(100)}; timer.Tick+=delegate{Tick();};
+  saveTimer=new Timer{Interval=TimeSpan.FromSeconds(1)}; saveTimer.Tick+=delegate{saveTimer.Stop();Save();};
+  tray=new NotifyIcon{Icon=IconAssets.TrayIcon(),Text="SL Chat Overlay",Visible=true};
+  SourceInitialized+=delegate{PreventMinimize(this);ExcludeFloatingWindowFromTaskbar(this);RoundWindow(this,8);SetWindowBackdrop(this,true);};
+  SizeChanged+=delegate{RoundWindow(this,8);Changed();}; LocationChanged+=delegate{Changed();};
+  MouseLeave+=delegate{pointerLeft=DateTime.UtcNow;};
+  Closing+=delegate{closing=true;timer.Stop();saveTimer.Stop();Save();if(bubble!=null)bubble.Close();if(settings!=null)settings.Close();tray.Dispose();if(transcriptWatcher!=null)transcriptWatcher.Dispose();};
+  // The start trusts the licence cache only; RefreshLicense then localizes and applies the window.
+  Baseline(); RefreshLicense(false); timer.Start();
+ }
+ private Button HeaderButton(string glyph,Action click) {
+  // A bare template keeps the application's pill button style out of the header, and the glyph
+  // follows the window's text colour.
+  var button=new Button{Content=glyph,FontSize=14,Padding=new Thickness(6,0,6,0),Cursor=Cursors.Hand,VerticalAlignment=VerticalAlignment.Center,
+   Template=(ControlTemplate)System.Windows.Markup.XamlReader.Parse("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='Button'><Border Background='Transparent' Padding='{TemplateBinding Padding}'><ContentPresenter/></Border></ControlTemplate>")};
+  button.SetBinding(ForegroundProperty,new System.Windows.Data.Binding("Foreground"){Source=this});
+  button.Click+=delegate{click();}; return button;
+ }
+ /// <summary>
+ /// No arguments starts the overlay. --apply-update JOB is the copied helper's run, --update-ready
+ /// JOB the replaced exe's first start, and each test flag runs one self-test mode beside the user's
+ /// overlay, with its settings and results under test-fixtures and preview beside the exe.
+ /// </summary>
+ [STAThread]
+ static int Main(string[] args) {
+  string mode=args.Length>0?args[0]:"", dir=AppDomain.CurrentDomain.BaseDirectory;
+  if(mode=="--apply-update"&&args.Length>1) return AutoUpdater.RunWorker(args[1]);
+  if(mode=="--update-ready"&&args.Length>1) AutoUpdater.Acknowledge(args[1]);
+  var modes=new Dictionary<string,Action<Overlay>>{
+   {"--timed-self-test",o=>{o.c.Folder=dir;o.c.Seconds=1;o.Baseline();o.RefreshLicense(false);o.TimedSelfTest();o.selfTestTimer.Start();}},
+   {"--performance-test",o=>{o.PerformanceTest();o.Close();}},{"--popup-test",o=>o.PopupTest()},{"--license-test",o=>o.LicenseTest()},
+   {"--fade-test",o=>o.FadeTest()},{"--glass-test",o=>o.GlassTest()},{"--integration-test",o=>o.IntegrationTest()},{"--export-preview",o=>o.ExportPreview()}};
+  Action<Overlay> test;
+  bool testMode=modes.TryGetValue(mode,out test)||mode=="--self-test";
+  if(testMode) { Directory.CreateDirectory(Path.Combine(dir,"test-fixtures")); Directory.CreateDirectory(Path.Combine(dir,"preview")); }
+  else { mode=""; AppStorage.MigrateLegacy(); AutoUpdater.Cleanup(); }
+  if(mode=="--self-test") { try { SelfTest(); return 0; } catch(Exception) { return 1; } }
+  using(var instance=new SingleInstance(mode)) {
+   if(!instance.Owner) { instance.Signal(); return 0; }
+   var app=new Application{ShutdownMode=ShutdownMode.OnMainWindowClose,Resources=Ui.Resources()};
+   var overlay=new Overlay(testMode?Path.Combine(dir,"test-fixtures","settings.xml"):Path.Combine(AppStorage.Root,"settings.xml"));
+   // A test mode starts once the window shows; any exception it throws ends the run with code 1.
+   if(test!=null) { overlay.ContentRendered+=delegate{test(overlay);}; app.DispatcherUnhandledException+=(s,e)=>{e.Handled=true;app.Shutdown(1);}; }
+   instance.Listen(overlay);
+   int code=app.Run(overlay);
+   return code!=0?code:Environment.ExitCode;
+  }
+ }
+ /// <summary>
+ /// zh-TW shows the Chinese text; another language its entry in Translations, or the English.
+ /// </summary>
+ string T(string zh,string en) { string text; return c.Language=="zh-TW"?zh:Translations.TryGetValue(c.Language+"|"+en,out text)?text:en; }
  private static void ApplyEmojiFonts(InlineCollection inlines) {
   // The collection is copied first because runs are inserted and removed while it is walked.
   foreach(Inline item in inlines.ToArray()) {
@@ -81,6 +175,14 @@ public partial class Overlay : Window {
    }
    inlines.Remove(run);
   }
+ }
+ /// <summary>
+ /// Pictographs, emoticons, dingbats and symbols, plus the variation selector, joiner, keycap and
+ /// tag marks, so an emoji sequence stays in one run.
+ /// </summary>
+ private static bool EmojiCharacter(int code) {
+  return (code>=0x1F000&&code<=0x1FAFF)||(code>=0x2600&&code<=0x27BF)||(code>=0x2B00&&code<=0x2BFF)||(code>=0x2300&&code<=0x23FF)
+   ||(code>=0xE0020&&code<=0xE007F)||code==0xFE0F||code==0x200D||code==0x20E3;
  }
  private void PaintLinks(TextBlock body,string text) {
   text=Regex.Replace(text,"</?nolink>","",RegexOptions.IgnoreCase);
@@ -142,10 +244,36 @@ public partial class Overlay : Window {
   if(index<text.Length) body.Inlines.Add(new Run(text.Substring(index)));
  }
  /// <summary>
+ /// Repaints body from line: text in its type's colour, a lead line prefixed "Name: " in the name
+ /// colour (the group for a group notice, nothing when there is no name), then the content with
+ /// its links; notices use RawContent where it is set, so their links stay clickable.
+ /// </summary>
+ private void PaintBody(TextBlock body,ChatLine line,bool lead) {
+  body.Inlines.Clear(); body.Foreground=new SolidColorBrush(MessageColor(line.Type));
+  string name=line.Type=="Group Notice"?line.Conversation:line.Sender;
+  if(lead&&!string.IsNullOrEmpty(name)) body.Inlines.Add(new Run(name+": "){Foreground=new SolidColorBrush(Hsb(c.NH,c.NS,c.NB))});
+  PaintLinks(body,line.RawContent??line.Content??"");
+  ApplyEmojiFonts(body.Inlines);
+ }
+ /// <summary>
  /// Children[0] is the header and Children[1] the first body. The row's tag and stamp follow the
  /// first body, and only that body is painted as the lead line.
  /// </summary>
  private void RepaintRow(StackPanel row) { var first=(ChatLine)((TextBlock)row.Children[1]).Tag; row.Tag=first; ((TextBlock)((DockPanel)row.Children[0]).Children[1]).Text=first.Stamp; for(int i=1;i<row.Children.Count;i++){var b=(TextBlock)row.Children[i];b.FontSize=c.FontSize;PaintBody(b,(ChatLine)b.Tag,i==1);} }
+ /// <summary>
+ /// Puts c on the window: the surface in the background colour at c.Alpha percent with white or
+ /// black text by the settings window's test, every row repainted in place, the lock, the bubble,
+ /// the empty-state help, the frosted backdrop and an open settings window.
+ /// </summary>
+ private void Apply() {
+  c.Blur=true;
+  Color background=BackgroundColor(); background.A=(byte)Math.Round(c.Alpha*2.55); surface.Background=new SolidColorBrush(background);
+  Foreground=Luminance(BackgroundColor())/2.55<50?Brushes.White:Brushes.Black;
+  foreach(StackPanel row in messages.Children) { RepaintRow(row); PaintTag((Border)((DockPanel)row.Children[0]).Children[0]); }
+  LayoutMessages();
+  lockGlyph.Visibility=licenseRequired&&!licenseUnlocked?Visibility.Visible:Visibility.Collapsed;
+  UpdateBubbleAppearance(); UpdateEmptyHelpTheme(); SetWindowBackdrop(this,true); ApplySettingsTheme();
+ }
  /// <summary>
  /// Restarting the timer on every change delays the save until changes stop for one full interval.
  /// </summary>
@@ -161,6 +289,49 @@ public partial class Overlay : Window {
   long style=Native.GetWindowLongPtr(handle,-20).ToInt64();
   Native.SetWindowLongPtr(handle,-20,new IntPtr((style|0x80)&~0x40000));
   Native.SetWindowPos(handle,IntPtr.Zero,0,0,0,0,0x37);
+ }
+ /// <summary>
+ /// Rounds a window's corners: the system's own rounding where it offers it and the window is not
+ /// layered, otherwise a rounded window region, set again only when the window's size changed.
+ /// </summary>
+ private static void RoundWindow(Window window,int radius) {
+  IntPtr handle=new WindowInteropHelper(window).Handle; if(handle==IntPtr.Zero)return;
+  // Attribute 33 is the corner preference; 2 asks for rounded corners.
+  int round=2;
+  if(!window.AllowsTransparency&&Native.DwmSetWindowAttribute(handle,33,ref round,4)==0) return;
+  Native.Rect bounds,current; if(!Native.GetWindowRect(handle,out bounds)) return;
+  int width=bounds.Right-bounds.Left,height=bounds.Bottom-bounds.Top;
+  IntPtr probe=Native.CreateRoundRectRgn(0,0,1,1,1,1);
+  try { if(Native.GetWindowRgn(handle,probe)!=0&&Native.GetRgnBox(probe,out current)!=0&&current.Right==width&&current.Bottom==height) return; }
+  finally { Native.DeleteObject(probe); }
+  PresentationSource source=PresentationSource.FromVisual(window);
+  double scale=source!=null&&source.CompositionTarget!=null?source.CompositionTarget.TransformToDevice.M11:1;
+  int diameter=(int)Math.Round(radius*2*scale);
+  IntPtr region=Native.CreateRoundRectRgn(0,0,width,height,diameter,diameter);
+  if(Native.SetWindowRgn(handle,region,true)==0) Native.DeleteObject(region);
+ }
+ /// <summary>
+ /// Frosted: the frame is extended over the client area and the content behind is blurred (accent
+ /// state 3, blur-behind). Otherwise the blur is turned off (state 0).
+ /// </summary>
+ private static void SetWindowBackdrop(Window window,bool frosted) {
+  IntPtr handle=new WindowInteropHelper(window).Handle; if(handle==IntPtr.Zero)return;
+  if(frosted) { var margins=new Native.Margins{Left=-1,Right=-1,Top=-1,Bottom=-1}; Native.DwmExtendFrameIntoClientArea(handle,ref margins); }
+  var accent=new Native.Accent{State=frosted?3:0}; int size=System.Runtime.InteropServices.Marshal.SizeOf(accent);
+  IntPtr data=System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
+  try {
+   System.Runtime.InteropServices.Marshal.StructureToPtr(accent,data,false);
+   // Attribute 19 is the accent policy.
+   var composition=new Native.Composition{Attribute=19,Data=data,Size=size}; Native.SetWindowCompositionAttribute(handle,ref composition);
+  } finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(data); }
+ }
+ /// <summary>
+ /// These windows have no minimized state: a change to Minimized, from code or from the shell, is
+ /// undone as soon as it is made.
+ /// </summary>
+ private static void PreventMinimize(Window window) {
+  DependencyPropertyDescriptor.FromProperty(WindowStateProperty,typeof(Window)).AddValueChanged(window,delegate{
+   if(window.WindowState==WindowState.Minimized) window.WindowState=WindowState.Normal; });
  }
  private void CreateBubble() {
   if(bubble!=null) return;
@@ -270,6 +441,17 @@ public partial class Overlay : Window {
   CancelFade(); transitionId++; transitioning=false; manuallyExpanded=manual; pointerLeft=DateTime.MinValue; last=DateTime.UtcNow; bool wasCollapsed=collapsed||!IsVisible; collapsed=false; if(bubble!=null)bubble.Hide(); surface.BeginAnimation(OpacityProperty,null); surface.Opacity=1; if(!IsVisible)Show();
   Apply(); if(wasCollapsed)surface.BeginAnimation(OpacityProperty,new DoubleAnimation(0,1,TimeSpan.FromMilliseconds(200)));
  }
+ /// <summary>
+ /// Fades the surface out and runs finish when the fade ends; a fade stopped by CancelFade never
+ /// runs it.
+ /// </summary>
+ private void FadeCollapse(Action finish) {
+  CancelFade();
+  AnimationClock clock=new DoubleAnimation(surface.Opacity,0,TimeSpan.FromMilliseconds(150)).CreateClock();
+  clock.Completed+=delegate{ if(fade!=clock)return; fade=null; finish(); };
+  fade=clock; surface.ApplyAnimationClock(OpacityProperty,clock);
+ }
+ private void CancelFade() { if(fade==null)return; AnimationClock clock=fade; fade=null; clock.Controller.Stop(); surface.ApplyAnimationClock(OpacityProperty,null); }
  /// <summary>
  /// Only lines that ShouldPopup accepts reset the idle clock. The expansion is non-manual, so the
  /// idle timeout rather than pointer-leave collapses it again.
