@@ -321,22 +321,25 @@ public partial class Overlay : Window
         System.Drawing.Point spot;
         readonly List<System.Drawing.Color> samples = new List<System.Drawing.Color>();
         /// <summary>
-        /// Step 0 starts the collapse. Every tick samples a blank spot of the overlay until it has
+        /// Tick 10 starts the collapse. Every tick samples a blank spot of the overlay until it has
         /// collapsed; the samples must move from the overlay's colour to the orange-red behind it
         /// without jumping back.
         /// </summary>
         public void Tick(object sender, EventArgs e)
         {
-            if (step == 0)
+            // About 300 ms for both windows to show before the collapse starts.
+            if (++step < 10) return;
+            if (step == 10)
             {
                 System.Windows.Point point = owner.PointToScreen(new System.Windows.Point(owner.ActualWidth / 2, owner.ActualHeight - 4));
                 spot = new System.Drawing.Point((int)point.X, (int)point.Y);
                 samples.Add(ScreenRow(spot.X, spot.Y, 1)[0]);
                 owner.Collapse(true);
+                return;
             }
-            else samples.Add(ScreenRow(spot.X, spot.Y, 1)[0]);
+            samples.Add(ScreenRow(spot.X, spot.Y, 1)[0]);
             // About three seconds at most for the fade.
-            if (!owner.collapsed && ++step < 100) return;
+            if (!owner.collapsed && step < 110) return;
             check.Stop();
             System.Drawing.Color target = System.Drawing.Color.OrangeRed;
             double[] distance = samples.Select(x => Math.Sqrt(Math.Pow(x.R - target.R, 2) + Math.Pow(x.G - target.G, 2) + Math.Pow(x.B - target.B, 2))).ToArray();

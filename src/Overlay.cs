@@ -96,7 +96,7 @@ public partial class Overlay : Window {
   SourceInitialized+=delegate{PreventMinimize(this);ExcludeFloatingWindowFromTaskbar(this);RoundWindow(this,8);SetWindowBackdrop(this,true);};
   SizeChanged+=delegate{RoundWindow(this,8);Changed();}; LocationChanged+=delegate{Changed();};
   MouseLeave+=delegate{pointerLeft=DateTime.UtcNow;};
-  Closing+=delegate{closing=true;timer.Stop();saveTimer.Stop();Save();if(bubble!=null)bubble.Close();if(settings!=null)settings.Close();tray.Dispose();if(transcriptWatcher!=null)transcriptWatcher.Dispose();};
+  Closing+=delegate{closing=true;CancelFade();timer.Stop();saveTimer.Stop();Save();if(bubble!=null)bubble.Close();if(settings!=null)settings.Close();tray.Dispose();if(transcriptWatcher!=null)transcriptWatcher.Dispose();};
   // The start trusts the licence cache only; RefreshLicense then localizes and applies the window.
   Baseline(); RefreshLicense(false); timer.Start();
  }
@@ -119,12 +119,13 @@ public partial class Overlay : Window {
   if(mode=="--apply-update"&&args.Length>1) return AutoUpdater.RunWorker(args[1]);
   if(mode=="--update-ready"&&args.Length>1) AutoUpdater.Acknowledge(args[1]);
   var modes=new Dictionary<string,Action<Overlay>>{
-   {"--timed-self-test",o=>{o.c.Folder=dir;o.c.Seconds=1;o.Baseline();o.RefreshLicense(false);o.TimedSelfTest();o.selfTestTimer.Start();}},
+   {"--timed-self-test",o=>{foreach(string old in new[]{"sampleresident-2026-10.txt","Uh oh (group)-2026-10.txt"})File.Delete(Path.Combine(dir,old));o.c.Folder=dir;o.c.Seconds=1;o.Baseline();o.RefreshLicense(false);o.TimedSelfTest();o.selfTestTimer.Start();}},
    {"--performance-test",o=>{o.PerformanceTest();o.Close();}},{"--popup-test",o=>o.PopupTest()},{"--license-test",o=>o.LicenseTest()},
    {"--fade-test",o=>o.FadeTest()},{"--glass-test",o=>o.GlassTest()},{"--integration-test",o=>o.IntegrationTest()},{"--export-preview",o=>o.ExportPreview()}};
   Action<Overlay> test;
   bool testMode=modes.TryGetValue(mode,out test)||mode=="--self-test";
-  if(testMode) { Directory.CreateDirectory(Path.Combine(dir,"test-fixtures")); Directory.CreateDirectory(Path.Combine(dir,"preview")); }
+  // Each test run starts from default settings of its own.
+  if(testMode) { Directory.CreateDirectory(Path.Combine(dir,"test-fixtures")); Directory.CreateDirectory(Path.Combine(dir,"preview")); File.Delete(Path.Combine(dir,"test-fixtures","settings.xml")); }
   else { mode=""; AppStorage.MigrateLegacy(); AutoUpdater.Cleanup(); }
   if(mode=="--self-test") { try { SelfTest(); return 0; } catch(Exception) { return 1; } }
   using(var instance=new SingleInstance(mode)) {
@@ -266,12 +267,14 @@ public partial class Overlay : Window {
  /// the empty-state help, the frosted backdrop and an open settings window.
  /// </summary>
  private void Apply() {
-  c.Blur=true;
+  // The background is the neutral gray of c.Gray, which the swatches set.
+  c.Blur=true; c.BackgroundHex=Hex(Hsb(0,0,c.Gray));
   Color background=BackgroundColor(); background.A=(byte)Math.Round(c.Alpha*2.55); surface.Background=new SolidColorBrush(background);
   Foreground=Luminance(BackgroundColor())/2.55<50?Brushes.White:Brushes.Black;
   foreach(StackPanel row in messages.Children) { RepaintRow(row); PaintTag((Border)((DockPanel)row.Children[0]).Children[0]); }
   LayoutMessages();
-  lockGlyph.Visibility=licenseRequired&&!licenseUnlocked?Visibility.Visible:Visibility.Collapsed;
+  // While locked the lock shows, and the logging help stays away from the unlock prompt.
+  bool locked=licenseRequired&&!licenseUnlocked; lockGlyph.Visibility=locked?Visibility.Visible:Visibility.Collapsed; emptyHelp.Visibility=locked?Visibility.Collapsed:Visibility.Visible;
   UpdateBubbleAppearance(); UpdateEmptyHelpTheme(); SetWindowBackdrop(this,true); ApplySettingsTheme();
  }
  /// <summary>
@@ -302,12 +305,13 @@ public partial class Overlay : Window {
   Native.Rect bounds,current; if(!Native.GetWindowRect(handle,out bounds)) return;
   int width=bounds.Right-bounds.Left,height=bounds.Bottom-bounds.Top;
   IntPtr probe=Native.CreateRoundRectRgn(0,0,1,1,1,1);
-  try { if(Native.GetWindowRgn(handle,probe)!=0&&Native.GetRgnBox(probe,out current)!=0&&current.Right==width&&current.Bottom==height) return; }
+  try { if(Native.GetWindowRgn(handle,probe)!=0&&Native.GetRgnBox(probe,out current)!=0&&Math.Abs(current.Right-width)<=1&&Math.Abs(current.Bottom-height)<=1) return; }
   finally { Native.DeleteObject(probe); }
   PresentationSource source=PresentationSource.FromVisual(window);
   double scale=source!=null&&source.CompositionTarget!=null?source.CompositionTarget.TransformToDevice.M11:1;
   int diameter=(int)Math.Round(radius*2*scale);
-  IntPtr region=Native.CreateRoundRectRgn(0,0,width,height,diameter,diameter);
+  // A round region comes out a pixel short on the right and bottom, hence the extra pixel.
+  IntPtr region=Native.CreateRoundRectRgn(0,0,width+1,height+1,diameter,diameter);
   if(Native.SetWindowRgn(handle,region,true)==0) Native.DeleteObject(region);
  }
  /// <summary>
@@ -330,8 +334,9 @@ public partial class Overlay : Window {
  /// undone as soon as it is made.
  /// </summary>
  private static void PreventMinimize(Window window) {
-  DependencyPropertyDescriptor.FromProperty(WindowStateProperty,typeof(Window)).AddValueChanged(window,delegate{
-   if(window.WindowState==WindowState.Minimized) window.WindowState=WindowState.Normal; });
+  var state=DependencyPropertyDescriptor.FromProperty(WindowStateProperty,typeof(Window));
+  EventHandler restore=delegate{ if(window.WindowState==WindowState.Minimized) window.WindowState=WindowState.Normal; };
+  state.AddValueChanged(window,restore); window.Closed+=delegate{state.RemoveValueChanged(window,restore);};
  }
  private void CreateBubble() {
   if(bubble!=null) return;
