@@ -374,6 +374,7 @@ public partial class Overlay : Window
                 control.Background = box; control.Foreground = ink;
                 if (control is TextBox) ((TextBox)control).CaretBrush = ink;
             }
+            else if (control is Button) MarkSelected((Button)control, true);
             else if (card != null && card.Child is StackPanel)
             {
                 card.Background = lightText ? new SolidColorBrush(Color.FromArgb(22, 255, 255, 255)) : new SolidColorBrush(Color.FromRgb(246, 247, 249));

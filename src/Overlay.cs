@@ -70,9 +70,10 @@ public partial class Overlay : Window {
  internal Overlay(string configPath) {
   this.configPath=configPath; Load();
   // Title is what SingleInstance.Signal looks for. MinWidth and MinHeight are the floors Load clamps to.
-  Title="SL Chat Overlay"; WindowStyle=WindowStyle.None; AllowsTransparency=true; Background=Brushes.Transparent; ResizeMode=ResizeMode.NoResize; Topmost=true; ShowInTaskbar=false;
+  Title="SL Chat Overlay"; WindowStyle=WindowStyle.None; AllowsTransparency=true; Background=Brushes.Transparent; ResizeMode=ResizeMode.NoResize; Topmost=true; ShowInTaskbar=false; ShowActivated=false;
   Icon=IconAssets.Image(false); FontFamily=new FontFamily("Segoe UI"); MinWidth=300; MinHeight=170; Left=c.X; Top=c.Y; Width=c.W; Height=c.H;
-  var header=new Grid{Background=Brushes.Transparent,Margin=new Thickness(0,0,0,8)};
+  // The right margin keeps the header's buttons clear of the 22-pixel corner thumbs.
+  var header=new Grid{Background=Brushes.Transparent,Margin=new Thickness(0,0,14,8)};
   foreach(var width in new[]{new GridLength(1,GridUnitType.Star),GridLength.Auto,GridLength.Auto,GridLength.Auto}) header.ColumnDefinitions.Add(new ColumnDefinition{Width=width});
   header.Children.Add(new TextBlock{Text="SL Chat Overlay",FontSize=13,FontWeight=FontWeights.SemiBold,VerticalAlignment=VerticalAlignment.Center});
   lockGlyph=new TextBlock{Text="🔒",FontSize=12,Margin=new Thickness(6,0,6,0),VerticalAlignment=VerticalAlignment.Center}; Grid.SetColumn(lockGlyph,1); header.Children.Add(lockGlyph);
@@ -117,9 +118,8 @@ public partial class Overlay : Window {
  static int Main(string[] args) {
   string mode=args.Length>0?args[0]:"", dir=AppDomain.CurrentDomain.BaseDirectory;
   if(mode=="--apply-update"&&args.Length>1) return AutoUpdater.RunWorker(args[1]);
-  if(mode=="--update-ready"&&args.Length>1) AutoUpdater.Acknowledge(args[1]);
   var modes=new Dictionary<string,Action<Overlay>>{
-   {"--timed-self-test",o=>{foreach(string old in new[]{"sampleresident-2026-10.txt","Uh oh (group)-2026-10.txt"})File.Delete(Path.Combine(dir,old));o.c.Folder=dir;o.c.Seconds=1;o.Baseline();o.RefreshLicense(false);o.TimedSelfTest();o.selfTestTimer.Start();}},
+   {"--timed-self-test",o=>{foreach(string old in new[]{"sampleresident-2026-10.txt","Uh oh (group)-2026-10.txt"})File.Delete(Path.Combine(dir,old));o.c.Folder=dir;o.c.Seconds=1;o.c.FilterRange=true;o.c.FilterTeleport=true;o.Baseline();o.RefreshLicense(false);o.TimedSelfTest();o.selfTestTimer.Start();}},
    {"--performance-test",o=>{o.PerformanceTest();o.Close();}},{"--popup-test",o=>o.PopupTest()},{"--license-test",o=>o.LicenseTest()},
    {"--fade-test",o=>o.FadeTest()},{"--glass-test",o=>o.GlassTest()},{"--integration-test",o=>o.IntegrationTest()},{"--export-preview",o=>o.ExportPreview()}};
   Action<Overlay> test;
@@ -134,6 +134,8 @@ public partial class Overlay : Window {
    var overlay=new Overlay(testMode?Path.Combine(dir,"test-fixtures","settings.xml"):Path.Combine(AppStorage.Root,"settings.xml"));
    // A test mode starts once the window shows; any exception it throws ends the run with code 1.
    if(test!=null) { overlay.ContentRendered+=delegate{test(overlay);}; app.DispatcherUnhandledException+=(s,e)=>{e.Handled=true;app.Shutdown(1);}; }
+   // The replaced exe confirms the update only once it owns the instance and its window has rendered.
+   if(args.Length>1&&args[0]=="--update-ready") overlay.ContentRendered+=delegate{AutoUpdater.Acknowledge(args[1]);};
    instance.Listen(overlay);
    int code=app.Run(overlay);
    return code!=0?code:Environment.ExitCode;
@@ -179,7 +181,8 @@ public partial class Overlay : Window {
  }
  /// <summary>
  /// Pictographs, emoticons, dingbats and symbols, plus the variation selector, joiner, keycap and
- /// tag marks, so an emoji sequence stays in one run.
+ /// tag marks, so a pictograph's sequence stays in one run. A keycap's base (0-9, # or *) is not
+ /// among them, so "1️⃣" becomes "1" plus the marks in the emoji run.
  /// </summary>
  private static bool EmojiCharacter(int code) {
   return (code>=0x1F000&&code<=0x1FAFF)||(code>=0x2600&&code<=0x27BF)||(code>=0x2B00&&code<=0x2BFF)||(code>=0x2300&&code<=0x23FF)
