@@ -112,7 +112,13 @@ internal static class AvatarNames
                             Environment.SpecialFolder.LocalApplicationData);
                         foreach (string dir in Directory.GetDirectories(root, "Firestorm*"))
                         {
-                            ReadCache(Path.Combine(dir, "name.cache"));
+                            string nameCache = Path.Combine(dir, "name.cache"), before;
+                            lock (sync) versions.TryGetValue(nameCache, out before);
+                            ReadCache(nameCache);
+                            // A re-read name.cache overwrites names, so avatar_name_cache.xml is
+                            // then read again to keep its names first.
+                            lock (sync) if (versions.TryGetValue(nameCache, out string after) && after != before)
+                                versions.Remove(Path.Combine(dir, "avatar_name_cache.xml"));
                             ReadCache(Path.Combine(dir, "avatar_name_cache.xml"));
                         }
                     }

@@ -153,7 +153,7 @@ internal static partial class Native
             uint options;
             dialog.GetOptions(out options);
             // Folders only, file system only, path must exist, not added to recent items.
-            dialog.SetOptions(options | 0x20 | 0x40 | 0x800 | 0x10000000);
+            dialog.SetOptions(options | 0x20 | 0x40 | 0x800 | 0x2000000);
             dialog.SetTitle(title);
             dialog.SetOkButtonLabel(selectLabel);
             if (System.IO.Directory.Exists(initial)) {

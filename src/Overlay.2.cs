@@ -242,7 +242,10 @@ public partial class Overlay : Window {
             if (root.Attribute("GroupNotice") == null) c.GroupNotice = c.Group;
             if (root.Attribute("MessageHex") == null) c.MessageHex = "";
             // The cast throws FormatException on a malformed value, which the catch below absorbs.
-            if (root.Attribute("Gray") == null && root.Attribute("BB") != null) c.Gray = (double)root.Attribute("BB");
+            if (root.Attribute("Gray") == null && root.Attribute("BB") != null) {
+                c.Gray = (double)root.Attribute("BB");
+                c.BackgroundHex = Hex(Hsb(0, 0, c.Gray));
+            }
             if (root.Attribute("DefaultsVersion") == null) {
                 // A few earlier development builds used different defaults and
                 // did not store every display setting. Reapply the intended

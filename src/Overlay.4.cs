@@ -141,7 +141,7 @@ public partial class Overlay : Window
         for(int j=0;j<names.Length;j++) SetMessageColor(names[j],originals[j]);
         // The panel's children are addressed by index: 0 language, 3 appearance, 4 background, 5
         // colours, second-last import, last About. Reordering cards breaks these casts.
-        c.Language="en"; OpenSettings(); settings.UpdateLayout(); var panel=(StackPanel)settingsScroll.Content;
+        string originalLanguage=c.Language; c.Language="en"; OpenSettings(); settings.UpdateLayout(); var panel=(StackPanel)settingsScroll.Content;
         var colorsPanel=(StackPanel)((Border)panel.Children[5]).Child;
         var grid=colorsPanel.Children.OfType<UniformGrid>().Single();
         Require(grid.Columns==2 && grid.Children.Count==7,"seven color pickers in two columns");
@@ -198,7 +198,7 @@ public partial class Overlay : Window
         Require(LocalizedLicenseStatus().StartsWith("Please choose"),"wrong folder does not claim missing license");
         licenseStatus="No license found. Please click the Register button on your license HUD, and choose the folder again";
         Require(LocalizedLicenseStatus().StartsWith("No license found."),"unregistered account prompts Register");
-        licenseStatus=oldLicense;
+        licenseStatus=oldLicense; c.Language=originalLanguage;
     }
 
     void ResolutionLayoutTest()

@@ -74,6 +74,7 @@ public partial class Overlay : Window
         // single-underscore and "_resident" account names must pass.
         Require(!LicenseAccess.IsAccountFolder("C:\\AppData") && !LicenseAccess.IsAccountFolder("C:\\Roaming\\Firestorm_x64") && LicenseAccess.IsAccountFolder("C:\\logs\\jane_doe") && LicenseAccess.IsAccountFolder("C:\\logs\\samsmith_resident"), "account folder guard rejects parent folders and accepts account folders");
 
+        string oldLanguage = c.Language;
         c.Language = "en";
         OpenSettings();
         // A layout pass is needed so the card's ActualWidth is real before preview widths are
@@ -151,6 +152,7 @@ public partial class Overlay : Window
         settings.Close();
         licenseRequired = savedRequired;
         licenseUnlocked = savedUnlocked;
+        c.Language = oldLanguage;
     }
 
     private void NoticeLinksTest()

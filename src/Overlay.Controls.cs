@@ -67,9 +67,10 @@ timeGrid.Children.Add(button);}
   timeGrid.Children.Add(customHost);
   markTimes();
   Action commitSeconds=delegate{
-   // A value that is non-numeric, zero, negative or beyond int range empties the box and leaves
-   // c.Seconds unchanged. A valid entry is written back normalised, so "007" becomes "7".
-   int t;if(int.TryParse(custom.Text,out t)&&t>0){c.Seconds=t;custom.Text=t.ToString();markTimes();Apply();Changed();}else{custom.Text="";markTimes();Changed();}
+   // A value that is non-numeric, zero, negative or beyond int range empties the box, shows the
+   // error line and leaves c.Seconds unchanged. A valid entry is written back normalised, so "007"
+   // becomes "7", and hides the error line, as does leaving the box empty.
+   int t;if(int.TryParse(custom.Text,out t)&&t>0){secondsError.Visibility=Visibility.Collapsed;c.Seconds=t;custom.Text=t.ToString();markTimes();Apply();Changed();}else{secondsError.Visibility=custom.Text==""?Visibility.Collapsed:Visibility.Visible;custom.Text="";markTimes();Changed();}
   };
   // Clearing focus raises LostKeyboardFocus, so Enter commits the same way as leaving the box.
   custom.KeyDown+=(s,e)=>{if(e.Key==Key.Enter)Keyboard.ClearFocus();};
