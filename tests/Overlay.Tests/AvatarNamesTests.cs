@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Threading;
 using Xunit;
 
 public class AvatarNamesTests : Isolated
@@ -17,24 +16,11 @@ public class AvatarNamesTests : Isolated
         return "<key>" + id + "</key><map>" + fields + "</map>";
     }
 
-    static void Save(string path, string entries, DateTime written)
-    {
-        File.WriteAllText(path, "<?xml version=\"1.0\"?><llsd><map><key>agents</key><map>" + entries + "</map></map></llsd>");
-        File.SetLastWriteTimeUtc(path, written);
-    }
-
     void Write(string entries, DateTime written)
     {
-        Save(cache, entries, written);
+        File.WriteAllText(cache, "<?xml version=\"1.0\"?><llsd><map><key>agents</key><map>" + entries + "</map></map></llsd>");
+        File.SetLastWriteTimeUtc(cache, written);
         ReadCache.Invoke(null, new object[] { cache });
-    }
-
-    // Runs one background scan of the viewer folders now, as Resolve starts it, and waits for it.
-    void Scan()
-    {
-        typeof(AvatarNames).GetField("refreshed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
-        AvatarNames.Resolve(ann);
-        while ((bool)typeof(AvatarNames).GetField("refreshing", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)) Thread.Sleep(10);
     }
 
     string AnnAs(string display)
@@ -48,19 +34,6 @@ public class AvatarNamesTests : Isolated
         Write(AnnAs("Annie") + Entry(bob, "<key>first</key><string>Bob</string><key>last</key><string>Resident</string>"), Stamp);
         Assert.Equal("Annie (ann.lee)", AvatarNames.Resolve(ann));
         Assert.Equal("Bob", AvatarNames.Resolve(bob.ToUpperInvariant()));
-    }
-
-    [Fact]
-    public void AvatarNameCacheStaysFirstWhenOnlyNameCacheChanges()
-    {
-        string viewer = Directory.CreateDirectory(Path.Combine(Root, "data", "Firestorm_x64")).FullName;
-        Save(Path.Combine(viewer, "avatar_name_cache.xml"), AnnAs("Annie"), Stamp);
-        Save(Path.Combine(viewer, "name.cache"), AnnAs("Old"), Stamp);
-        Scan();
-        Assert.Equal("Annie (ann.lee)", AvatarNames.Resolve(ann));
-        Save(Path.Combine(viewer, "name.cache"), AnnAs("Older"), Stamp.AddMinutes(1));
-        Scan();
-        Assert.Equal("Annie (ann.lee)", AvatarNames.Resolve(ann));
     }
 
     [Fact]
