@@ -38,7 +38,7 @@ partial class Overlay {
   var sources=Ui.Card(panel,T("聊天紀錄資料夾","Chat log folder"),"");
   if(!licenseRequired||!licenseUnlocked){var help=Ui.Text("• "+T("選擇帳號的聊天紀錄資料夾，選取後立即生效。","Choose your account's chat log folder. Changes apply immediately."),11,Ui.Muted);help.Margin=new Thickness(0,4,0,5);sources.Children.Add(help);}
   FolderTips(sources,licenseRequired);
-  var pathText=Ui.Text(string.IsNullOrEmpty(c.Folder)?T("尚未選擇資料夾","No folder selected"):c.Folder,11,Ui.Muted);pathText.VerticalAlignment=VerticalAlignment.Center;var browse=Ui.Button("",new Action(Browse));
+  var pathText=Ui.Text(string.IsNullOrEmpty(c.Folder)?T("尚未選擇資料夾","No folder selected"):c.Folder,11,Ui.Muted);pathText.VerticalAlignment=VerticalAlignment.Center;var browse=Ui.Button("",ChooseLogFolder);
   var folderContent=new Grid();folderContent.ColumnDefinitions.Add(new ColumnDefinition());folderContent.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});folderContent.Children.Add(pathText);
   // The tick shows only when a licence is required and unlocked and the chosen folder passes the
   // account-folder check.

@@ -84,8 +84,8 @@ public partial class Overlay : Window
             // Once step goes past 5, no case matches, so later ticks only increment step.
             switch (step)
             {
-                case 0: ShowSettings(); break;
-                case 1: SelectFolder(dir); break;
+                case 0: OpenSettings(); break;
+                case 1: ResetFolder(dir); break;
                 case 2: ToggleNearby(); break;
                 case 3:
                     // This message is dated one minute in the past, in UTC.
@@ -111,9 +111,7 @@ public partial class Overlay : Window
         test.Start();
     }
 
-    // IntegrationTest's steps, each through the code the settings window and the folder chooser use.
-    void ShowSettings() { OpenSettings(); }
-    void SelectFolder(string dir) { ResetFolder(dir); }
+    // IntegrationTest's steps, each through the code the settings window uses.
     void ToggleNearby() { c.Nearby = !c.Nearby; PruneHidden(); Changed(); if (settings != null) BuildSettings(); }
     void CloseSettings() { if (settings != null) settings.Close(); }
     /// <summary>

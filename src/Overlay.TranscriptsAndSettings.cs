@@ -421,7 +421,7 @@ public partial class Overlay : Window {
         status.Margin = new Thickness(0, 6, 0, 8);
         card.Children.Add(status);
         FolderTips(card, true);
-        Button browse = Ui.Button(T("選擇聊天紀錄資料夾", "Choose chat log folder"), Browse);
+        Button browse = Ui.Button(T("選擇聊天紀錄資料夾", "Choose chat log folder"), ChooseLogFolder);
         browse.Margin = new Thickness(0, 12, 0, 0);
         card.Children.Add(browse);
         return true;
@@ -513,7 +513,6 @@ public partial class Overlay : Window {
         if (Directory.Exists(firestorm)) return firestorm;
         return roaming;
     }
-    void Browse() { ChooseLogFolder(); }
     void ChooseLogFolder() {
         try {
             string selected = Native.PickFolder(new WindowInteropHelper(settings).Handle, InitialLogFolder(), T("選擇 SL viewer 聊天紀錄資料夾", "Choose SL viewer chat log folder"), T("選擇此資料夾", "Select folder"));
