@@ -211,11 +211,11 @@ internal static class AutoUpdater
         // of this form.
         string dir = Path.Combine(JobsRoot, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        string donor = Path.Combine(dir, "download.exe");
+        string downloaded = Path.Combine(dir, "download.exe");
         try
         {
             // CreateNew never overwrites an existing file.
-            using (FileStream output = new FileStream(donor, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (FileStream output = new FileStream(downloaded, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 Fetch(Https(release.DownloadUrl), delegate(Stream input, long length)
                 {
@@ -228,7 +228,7 @@ internal static class AutoUpdater
                 // one the helper will use.
                 output.Flush(true);
             }
-            VerifyExe(donor, release);
+            VerifyExe(downloaded, release);
             return dir;
         }
         catch

@@ -20,74 +20,74 @@ public class ChatLine
     public static ChatLine Parse(string text, string file)
     {
         // Accepts "[14:07]", "[2:07:33 pm]" or a stamp with a leading yyyy/M/d date.
-        var m = Regex.Match(text, @"^\[(?<time>(?:\d{4}/\d{1,2}/\d{1,2}\s+)?\d{1,2}:\d{2}(?::\d{2})?(?:\s+[AaPp][Mm])?)\]\s*(?<body>.*)$");
-        string c = text.TrimEnd('\r');
-        DateTime ts;
-        if (m.Success)
+        var entry = Regex.Match(text, @"^\[(?<time>(?:\d{4}/\d{1,2}/\d{1,2}\s+)?\d{1,2}:\d{2}(?::\d{2})?(?:\s+[AaPp][Mm])?)\]\s*(?<body>.*)$");
+        string body = text.TrimEnd('\r');
+        DateTime stamp;
+        if (entry.Success)
         {
-            string d = m.Groups["time"].Value;
-            c = m.Groups["body"].Value.TrimEnd('\r');
+            string time = entry.Groups["time"].Value;
+            body = entry.Groups["body"].Value.TrimEnd('\r');
             // A time without a date takes it from a file name ending in yyyy-MM-dd, otherwise
             // today's date.
-            if (d.IndexOf('/') < 0)
+            if (time.IndexOf('/') < 0)
             {
                 Match date = Regex.Match(Path.GetFileNameWithoutExtension(file), @"(\d{4})-(\d{2})-(\d{2})$");
                 string datePrefix = date.Success ? date.Groups[1].Value + "/" + date.Groups[2].Value + "/" + date.Groups[3].Value
                                                   : DateTime.Now.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
-                d = datePrefix + " " + d;
+                time = datePrefix + " " + time;
             }
-            string[] f = { "yyyy/M/d H:mm", "yyyy/M/d H:mm:ss", "yyyy/M/d h:mm tt", "yyyy/M/d h:mm:ss tt" };
+            string[] formats = { "yyyy/M/d H:mm", "yyyy/M/d H:mm:ss", "yyyy/M/d h:mm tt", "yyyy/M/d h:mm:ss tt" };
             // An unparseable stamp falls back to the current time instead of throwing.
-            if (!DateTime.TryParseExact(d, f, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out ts)) ts = DateTime.Now;
+            if (!DateTime.TryParseExact(time, formats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out stamp)) stamp = DateTime.Now;
         }
-        else ts = DateTime.Now;
-        if (c.StartsWith("[Second Life:", StringComparison.OrdinalIgnoreCase) && c.EndsWith("]")) c = c.Substring(1, c.Length - 2);
+        else stamp = DateTime.Now;
+        if (body.StartsWith("[Second Life:", StringComparison.OrdinalIgnoreCase) && body.EndsWith("]")) body = body.Substring(1, body.Length - 2);
         // Rows in the Nearby transcript may carry an explicit IM: prefix, optionally followed by [Group].
         string kind = Overlay.Classify(file), conversation = Overlay.TranscriptName(file);
-        bool explicitMulti = false;
+        bool explicitIM = false;
         // "%3A" is accepted as an escaped colon after IM.
-        var am = Regex.Match(c, @"^IM(?::|%3A)\s+", RegexOptions.IgnoreCase);
-        if (kind == "Nearby Chat" && am.Success)
+        var imPrefix = Regex.Match(body, @"^IM(?::|%3A)\s+", RegexOptions.IgnoreCase);
+        if (kind == "Nearby Chat" && imPrefix.Success)
         {
-            explicitMulti = true;
+            explicitIM = true;
             kind = "IM";
-            c = c.Substring(am.Length);
-            var mm = Regex.Match(c, @"^\[(?<group>[^\]]+)\]\s*");
-            if (mm.Success)
+            body = body.Substring(imPrefix.Length);
+            var groupPrefix = Regex.Match(body, @"^\[(?<group>[^\]]+)\]\s*");
+            if (groupPrefix.Success)
             {
-                conversation = mm.Groups["group"].Value;
+                conversation = groupPrefix.Groups["group"].Value;
                 kind = Overlay.IsMultiName(conversation) ? "Multi" : "Group";
-                c = c.Substring(mm.Length);
+                body = body.Substring(groupPrefix.Length);
             }
         }
-        var peer = Regex.Replace(c, @"^Second Life:\s*", "", RegexOptions.IgnoreCase);
+        var peer = Regex.Replace(body, @"^Second Life:\s*", "", RegexOptions.IgnoreCase);
         if (peer.StartsWith("[") && peer.EndsWith("]")) peer = peer.Substring(1, peer.Length - 2);
         // Text before any colon must itself hold the L$ amount, so a person's "Name: You paid…"
         // stays chat. "Bob paid you L$10: thanks" is still a payment.
         bool paymentNotice = Regex.IsMatch(peer, @"^(?:You paid .+|.+ paid you) L\$[\d,]+(?: for .+|:\s*.*)?\.?$", RegexOptions.IgnoreCase)
             && (!Regex.IsMatch(peer, @"^[^:\r\n]+:\s+") || Regex.IsMatch(peer, @"^[^:\r\n]*L\$[\d,]+:\s*"));
-        var mch = Regex.Match(c, @"^(?<name>[^:\r\n]+):\s*(?<content>.*)$", RegexOptions.Singleline);
+        var speaker = Regex.Match(body, @"^(?<name>[^:\r\n]+):\s*(?<content>.*)$", RegexOptions.Singleline);
         string sourceType = kind;
         // A group notice is recognised either in the content after the sender or at the start of the line.
-        bool groupNotice = kind == "Group" && Regex.IsMatch(mch.Success ? mch.Groups["content"].Value : c, @"^Group Notice Sent by:\s*", RegexOptions.IgnoreCase);
-        if (kind == "Group" && Regex.IsMatch(c, @"^Group Notice Sent by:\s*", RegexOptions.IgnoreCase)) groupNotice = true;
+        bool groupNotice = kind == "Group" && Regex.IsMatch(speaker.Success ? speaker.Groups["content"].Value : body, @"^Group Notice Sent by:\s*", RegexOptions.IgnoreCase);
+        if (kind == "Group" && Regex.IsMatch(body, @"^Group Notice Sent by:\s*", RegexOptions.IgnoreCase)) groupNotice = true;
         // A line with no "name:" prefix, or one sent by "Second Life", is a notice.
-        bool isNotice = (paymentNotice || !mch.Success) || mch.Groups["name"].Value.Equals("Second Life", StringComparison.OrdinalIgnoreCase);
+        bool isNotice = (paymentNotice || !speaker.Success) || speaker.Groups["name"].Value.Equals("Second Life", StringComparison.OrdinalIgnoreCase);
         // A group notice outranks the plain notice kind.
         if (groupNotice) kind = "Group Notice";
         else if (isNotice) kind = "Notice"; else if (kind == "Group") kind = "Group Chat";
         // For an explicit IM, the conversation is the sender's account, or empty when there is no
         // sender.
-        if (explicitMulti && sourceType == "IM") conversation = mch.Success ? Overlay.AccountName(mch.Groups["name"].Value) : "";
+        if (explicitIM && sourceType == "IM") conversation = speaker.Success ? Overlay.AccountName(speaker.Groups["name"].Value) : "";
         return new ChatLine {
             Conversation = conversation,
             ConversationKey = Overlay.ConversationKey(conversation, sourceType),
-            Stamp = ts.ToString("yyyy.MM.dd HH:mm tt", CultureInfo.InvariantCulture), Body = c,
+            Stamp = stamp.ToString("yyyy.MM.dd HH:mm tt", CultureInfo.InvariantCulture), Body = body,
             Type = kind,
             SourceType = sourceType,
-            Sender = isNotice || !mch.Success ? "" : Regex.Replace(mch.Groups["name"].Value, "%3A", ":", RegexOptions.IgnoreCase),
-            RawContent = isNotice ? (paymentNotice ? peer : (mch.Success ? mch.Groups["content"].Value : c)) : null,
-            Content = isNotice ? ReadableNotice(paymentNotice ? peer : (mch.Success ? mch.Groups["content"].Value : c)) : mch.Groups["content"].Value
+            Sender = isNotice || !speaker.Success ? "" : Regex.Replace(speaker.Groups["name"].Value, "%3A", ":", RegexOptions.IgnoreCase),
+            RawContent = isNotice ? (paymentNotice ? peer : (speaker.Success ? speaker.Groups["content"].Value : body)) : null,
+            Content = isNotice ? ReadableNotice(paymentNotice ? peer : (speaker.Success ? speaker.Groups["content"].Value : body)) : speaker.Groups["content"].Value
         };
     }
 }

@@ -53,23 +53,23 @@ public partial class Overlay : Window
         bool p=c.FilterPaid, r=c.FilterReceived, i=c.FilterInventory, d=demoMode;
         string folder=c.Folder;
         c.FilterReceived=c.FilterPaid=true;
-        var datePayments=new[]{
+        var payments=new[]{
             "You paid 41mstore L$1: norrolioStore Resident",
             "41mstore paid you L$1: norrolio Meow",
             "[SAMPLEBUYER (samplebuyer.resident) paid you L$81.]",
             "Second Life: You paid 41mstore L$1.",
             "Second Life: 41mstore paid you L$1."
         };
-        foreach(var line0 in datePayments)
+        foreach(var payment in payments)
         {
             // The time prefix is required for Parse to treat the line as a log entry.
-            var line=ChatLine.Parse("[12:00] "+line0,"chat.txt");
-            Require(line.Type=="Notice" && !AcceptMessage(line),"payment format hidden: "+line0);
+            var line=ChatLine.Parse("[12:00] "+payment,"chat.txt");
+            Require(line.Type=="Notice" && !AcceptMessage(line),"payment format hidden: "+payment);
         }
         // A nearby-chat line with a sender must stay visible even when it quotes payment wording.
         Require(AcceptMessage(ChatLine.Parse("[12:00] Alice: Bob paid you L$1.","chat.txt")),"normal nearby chat about payments retained");
         c.FilterReceived=c.FilterPaid=false;
-        foreach(var line0 in datePayments) Require(AcceptMessage(ChatLine.Parse("[12:00] "+line0,"chat.txt")),"payment visible with hide off");
+        foreach(var payment in payments) Require(AcceptMessage(ChatLine.Parse("[12:00] "+payment,"chat.txt")),"payment visible with hide off");
         // A fresh GUID folder per run keeps leftovers from earlier runs out of the tail. The empty
         // log exists before Baseline so reading starts at zero bytes.
         string fixture=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"test-fixtures","payments-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(fixture); string fixtureLog=Path.Combine(fixture,"chat.txt"); File.WriteAllText(fixtureLog,"");

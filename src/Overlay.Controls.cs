@@ -146,15 +146,15 @@ timeGrid.Children.Add(button);}
   var sliders=new StackPanel{Tag="HSB bars"};parent.Children.Add(sliders);Slider hue=ColorBar(360,h),sat=ColorBar(100,s),bri=ColorBar(100,b);sliders.Children.Add(hue);sliders.Children.Add(sat);sliders.Children.Add(bri);var updating=false;
   // The updating flag is raised while the bars are repainted, so choose never reports a color
   // while it is up.
-  Action paint=delegate{limits(hex);updating=true;track(hue,new[]{Color.FromRgb(255,0,0),Color.FromRgb(255,255,0),Color.FromRgb(0,255,0),Color.FromRgb(0,255,255),Color.FromRgb(0,0,255),Color.FromRgb(255,0,255),Color.FromRgb(255,0,0)});track(sat,new[]{Hsb(hue.Value,0,bri.Value),Hsb(hue.Value,100,bri.Value)});track(bri,new[]{Colors.Black,Hsb(hue.Value,sat.Value,100)});updating=false;};
+  Action paint=delegate{showHex(hex);updating=true;paintBar(hue,new[]{Color.FromRgb(255,0,0),Color.FromRgb(255,255,0),Color.FromRgb(0,255,0),Color.FromRgb(0,255,255),Color.FromRgb(0,0,255),Color.FromRgb(255,0,255),Color.FromRgb(255,0,0)});paintBar(sat,new[]{Hsb(hue.Value,0,bri.Value),Hsb(hue.Value,100,bri.Value)});paintBar(bri,new[]{Colors.Black,Hsb(hue.Value,sat.Value,100)});updating=false;};
   Action choose=delegate{if(!updating)changed(Hsb(hue.Value,sat.Value,bri.Value));};
   HexInput(hex,()=>Hsb(hue.Value,sat.Value,bri.Value),v=>{ColorHsb(v,out h,out s,out b);hue.Value=h;sat.Value=s;bri.Value=b;paint();choose();});
   foreach(var slider in new[]{hue,sat,bri})slider.ValueChanged+=(sender,e)=>{if(!updating){paint();choose();}};
   paint();
-  // limits puts the current colour in the HEX box beside the bars; track gives a bar its gradient
-  // and paints its thumb, the slider's Foreground, in the current colour.
-  void limits(Panel box){((Panel)box.Children[0]).Children.OfType<TextBox>().Single().Text=Hex(Hsb(hue.Value,sat.Value,bri.Value));}
-  void track(Slider bar,Color[] colours){var gradient=new LinearGradientBrush{StartPoint=new Point(0,.5),EndPoint=new Point(1,.5)};for(int i=0;i<colours.Length;i++)gradient.GradientStops.Add(new GradientStop(colours[i],i/(colours.Length-1.0)));bar.Background=gradient;bar.Foreground=new SolidColorBrush(Hsb(hue.Value,sat.Value,bri.Value));}
+  // showHex puts the current colour in the HEX box beside the bars; paintBar gives a bar its
+  // gradient and paints its thumb, the slider's Foreground, in the current colour.
+  void showHex(Panel box){((Panel)box.Children[0]).Children.OfType<TextBox>().Single().Text=Hex(Hsb(hue.Value,sat.Value,bri.Value));}
+  void paintBar(Slider bar,Color[] colours){var gradient=new LinearGradientBrush{StartPoint=new Point(0,.5),EndPoint=new Point(1,.5)};for(int i=0;i<colours.Length;i++)gradient.GradientStops.Add(new GradientStop(colours[i],i/(colours.Length-1.0)));bar.Background=gradient;bar.Foreground=new SolidColorBrush(Hsb(hue.Value,sat.Value,bri.Value));}
  }
  /// <summary>
  /// This strips leading underscores, the extension and a trailing -NNNN-NN or -NNNN-NN-NN suffix,

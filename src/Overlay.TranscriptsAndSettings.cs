@@ -18,7 +18,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Navigation;
 using System.Xml;
 using System.Xml.Linq;
-using ComponentAutomation = System.Windows.Automation.AutomationProperties;
+using System.Windows.Automation;
 public partial class Overlay : Window {
     /// <summary>
     /// A full folder scan runs at most every 2 seconds. Between scans, only files flagged as
@@ -371,9 +371,9 @@ public partial class Overlay : Window {
         return parsed > current;
     }
     void AboutCard(StackPanel panel) {
-        bool link = panel.Children.Count > 0 && panel.Children[panel.Children.Count - 1] is Button;
+        bool afterButton = panel.Children.Count > 0 && panel.Children[panel.Children.Count - 1] is Button;
         StackPanel about = Ui.Card(panel, T("關於", "About"), "");
-        ((Border)panel.Children[panel.Children.Count - 1]).Margin = new Thickness(0, link ? 12 : 0, 0, 0);
+        ((Border)panel.Children[panel.Children.Count - 1]).Margin = new Thickness(0, afterButton ? 12 : 0, 0, 0);
         Version v = typeof(Overlay).Assembly.GetName().Version;
         string version = "v" + v.Major + "." + v.Minor + "." + Math.Max(0, v.Build);
         Grid grid = new Grid { Margin = new Thickness(0, 6, 0, 0) };
@@ -398,15 +398,15 @@ public partial class Overlay : Window {
         store.Margin = new Thickness(0, 0, 0, 5);
         right.Children.Add(store);
         TextBlock email = Ui.Text("", 12, Ui.Muted);
-        Hyperlink link2 = new Hyperlink(new Run("contact@store.example")) { NavigateUri = new Uri("mailto:contact@store.example"), TextDecorations = TextDecorations.Underline, Cursor = Cursors.Hand };
+        Hyperlink contact = new Hyperlink(new Run("contact@store.example")) { NavigateUri = new Uri("mailto:contact@store.example"), TextDecorations = TextDecorations.Underline, Cursor = Cursors.Hand };
         // The link colour is bound to the text block's foreground so it follows theme changes.
-        link2.SetBinding(Inline.ForegroundProperty, new Binding("Foreground") { Source = email });
-        link2.RequestNavigate += delegate(object sender, RequestNavigateEventArgs e) {
+        contact.SetBinding(Inline.ForegroundProperty, new Binding("Foreground") { Source = email });
+        contact.RequestNavigate += delegate(object sender, RequestNavigateEventArgs e) {
             // Marking the event handled stops default navigation. Launch failures are ignored.
             e.Handled = true;
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true }); } catch (Win32Exception) { } catch (InvalidOperationException) { }
         };
-        email.Inlines.Add(link2);
+        email.Inlines.Add(contact);
         right.Children.Add(email);
     }
     /// <summary>
@@ -451,7 +451,7 @@ public partial class Overlay : Window {
         button.Content = eye;
         button.Width = 32; button.Height = 28; button.Padding = new Thickness(4, 5, 4, 5);
         button.Margin = new Thickness(8, 0, 0, 0); button.VerticalAlignment = VerticalAlignment.Center;
-        ComponentAutomation.SetName(button, T("設定圖片預覽", "Settings image preview"));
+        AutomationProperties.SetName(button, T("設定圖片預覽", "Settings image preview"));
         Grid.SetColumn(button, 1);
         row.Children.Add(button);
         panel.Children.Add(row);

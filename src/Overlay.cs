@@ -36,7 +36,6 @@ using Clipboard=System.Windows.Clipboard;
 using ComboBox=System.Windows.Controls.ComboBox;
 using ContextMenu=System.Windows.Controls.ContextMenu;
 using FontFamily=System.Windows.Media.FontFamily;
-using Form=System.Windows.Window;
 using Image=System.Windows.Controls.Image;
 using MenuItem=System.Windows.Controls.MenuItem;
 using MessageBox=System.Windows.MessageBox;
