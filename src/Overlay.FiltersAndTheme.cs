@@ -360,7 +360,7 @@ public partial class Overlay : Window
     {
         root.Resources["SettingsInk"] = ink;
         root.Resources["SettingsMuted"] = muted;
-        Brush box = lightText ? new SolidColorBrush(Color.FromArgb(34, 255, 255, 255)) : (Brush)Brushes.White;
+        Brush box = lightText ? new SolidColorBrush(Color.FromArgb(34, 255, 255, 255)) : Brushes.White;
         foreach (DependencyObject child in LogicalDescendants(root))
         {
             TextBlock text = child as TextBlock;

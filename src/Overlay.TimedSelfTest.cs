@@ -21,9 +21,8 @@ public partial class Overlay : Window {
     string dir = AppDomain.CurrentDomain.BaseDirectory;
     selfTestTimer = new System.Windows.Threading.DispatcherTimer();
     selfTestTimer.Interval = TimeSpan.FromMilliseconds(250);
-    System.Windows.Threading.DispatcherTimer test = selfTestTimer;
     int step = 0;
-    test.Tick += delegate {
+    selfTestTimer.Tick += delegate {
       step++;
       try {
         if (step == 1) {
@@ -162,13 +161,13 @@ public partial class Overlay : Window {
           // The test-fixtures folder must already exist beside the executable, or this write
           // throws.
           File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"test-fixtures","integration-result.txt"),"PASS: nearby, IM and group, source tags, 14 font/spacing, corner resize, 41.58px icon background, click ignored, hover expands, leaving collapses, new arrival, always visible, six language settings, persistence, rounded blur mask");
-          test.Stop(); Close();
+          selfTestTimer.Stop(); Close();
         }
       }
       } catch (Exception ex) {
         File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"test-fixtures","integration-result.txt"),"FAIL: "+ex);
         // Exit code 1 is set only on failure; a pass leaves the default 0.
-        test.Stop(); Close(); Environment.ExitCode=1;
+        selfTestTimer.Stop(); Close(); Environment.ExitCode=1;
       }
     };
   }

@@ -486,7 +486,7 @@ public partial class Overlay : Window {
         };
         // Previews in the empty-state help belong to the overlay, and the rest belong to the
         // settings window when it is open. The popup closes when its owner hides or closes.
-        Window owner = Equals(panel, emptyHelp) ? (Window)this : settings ?? this;
+        Window owner = Equals(panel, emptyHelp) ? this : settings ?? this;
         displayed.MouseLeftButtonDown += delegate { popup.IsOpen = false; };
         EventHandler close = delegate { popup.IsOpen = false; };
         owner.Closed += close;

@@ -478,7 +478,7 @@ public partial class Overlay : Window {
   // to that line's body, content and raw content, and the row is repainted. The received counts
   // are not incremented for it.
   if(text.StartsWith(" ") && lastBody!=null && lastLineFile==file) {
-   var oldParsed=lastParsed; var first=oldParsed; oldParsed.Body=first.Body+"\n"+text.TrimStart(' ').TrimEnd('\r'); oldParsed.Content=first.Content+"\n"+text.TrimStart(' ').TrimEnd('\r'); if(first.RawContent!=null)oldParsed.RawContent=first.RawContent+"\n"+text.TrimStart(' ').TrimEnd('\r'); RepaintRow((StackPanel)lastBody.Parent); OnArrival(); scroll.ScrollToEnd();
+   lastParsed.Body=lastParsed.Body+"\n"+text.TrimStart(' ').TrimEnd('\r'); lastParsed.Content=lastParsed.Content+"\n"+text.TrimStart(' ').TrimEnd('\r'); if(lastParsed.RawContent!=null)lastParsed.RawContent=lastParsed.RawContent+"\n"+text.TrimStart(' ').TrimEnd('\r'); RepaintRow((StackPanel)lastBody.Parent); OnArrival(); scroll.ScrollToEnd();
   } else {
    ChatLine parsed=known??ChatLine.Parse(text,file);
    // Consecutive lines from one file by the same sender, with the same type, source and
